@@ -42,4 +42,6 @@ public sealed class CategoryNodeViewModel
         child.Parent = this;
         Children.Add(child);
     }
+
+    public override string ToString() => Name;
 }

@@ -29,4 +29,6 @@ public sealed class DeckNodeViewModel
     /// </summary>
     public bool IsExpanded { get; set; }
     public ObservableCollection<DeckNodeViewModel> Children { get; } = new();
+
+    public override string ToString() => Name;
 }

@@ -43,4 +43,6 @@ public sealed class SceneNodeViewModel
     public Guid SceneId { get; }
     public Guid? ParentBlockId { get; }
     public SceneBlockMatchMode MatchMode { get; }
+
+    public override string ToString() => Name;
 }

@@ -270,7 +270,7 @@ public partial class MainWindowViewModel : ViewModelBase
             await Task.Run(() => _catalogStore.UpsertScanResults(scannedPlugins));
             LoadCatalogFromStore();
             SelectedPlugin = Plugins.FirstOrDefault();
-            RefreshFilteredPlugins(updateStatus: true);
+            RefreshFilteredPlugins();
             StatusText = scannedPlugins.Count == 0
                 ? "No plugins found in the configured scan locations."
                 : $"Saved {scannedPlugins.Count} scanned plugin candidates.";
@@ -421,7 +421,7 @@ public partial class MainWindowViewModel : ViewModelBase
         LoadTagsFromStore();
         LoadScenesFromStore();
         LoadDecksFromStore();
-        RefreshFilteredPlugins(updateStatus: true);
+        RefreshFilteredPlugins();
         OnPropertyChanged(nameof(HasPlugins));
         StatusText = $"Imported backup: {preview.ProductCount} product(s), {preview.InstallationCount} installation(s), {preview.CategoryCount} category item(s), {preview.SceneCount} scene(s).";
     }

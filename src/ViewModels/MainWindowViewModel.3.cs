@@ -4,7 +4,6 @@ using System.Linq;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PluginBrowser.Helpers;
 using PluginBrowser.Models;
 using PluginBrowser.Services;
 
@@ -52,7 +51,7 @@ public partial class MainWindowViewModel
         LoadCategoriesFromStore();
         SelectedCategory = Categories.FirstOrDefault();
         AssignmentCategory = CategoryOptions.FirstOrDefault();
-        RefreshFilteredPlugins(showComputingState: true);
+        RefreshFilteredPlugins();
         RefreshSelectedPluginCategories();
         // The message reads UndoLastActionText after the push, so it names the action that was
         // just recorded.
@@ -443,7 +442,7 @@ public partial class MainWindowViewModel
         parentNode.Children.Add(blockNode);
         NewSceneItemName = "";
         SelectedSceneNode = blockNode;
-        RefreshFilteredPlugins(showComputingState: true);
+        RefreshFilteredPlugins();
         PushUndoAction(new UndoAction(
             $"Add scene block {trimmedName}",
             () => DeleteSceneBlockByIdAndRefresh(blockId, sceneId),
@@ -542,7 +541,7 @@ public partial class MainWindowViewModel
         LoadScenesFromStore();
         SelectedSceneNode = Scenes.FirstOrDefault();
         RefreshSelectedSceneRules();
-        RefreshFilteredPlugins(showComputingState: true);
+        RefreshFilteredPlugins();
     }
 
     [RelayCommand]
@@ -590,7 +589,7 @@ public partial class MainWindowViewModel
         var removedRule = SelectedSceneRule;
         _catalogStore.DeleteSceneRule(SelectedSceneRule.Id);
         RefreshSelectedSceneRules();
-        RefreshFilteredPlugins(showComputingState: true);
+        RefreshFilteredPlugins();
         // Rules that come from a preset get no undo entry; only directly added rules can be
         // restored.
         if (!removedRule.PresetId.HasValue)
@@ -673,7 +672,7 @@ public partial class MainWindowViewModel
 
         LoadScenesFromStore();
         SelectedSceneNode = FindSceneNodeById(selectedId);
-        RefreshFilteredPlugins(showComputingState: true);
+        RefreshFilteredPlugins();
     }
 
     [RelayCommand(CanExecute = nameof(CanEditSelectedDeck))]

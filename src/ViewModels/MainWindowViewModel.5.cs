@@ -83,7 +83,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         // A scene node contributes only its own scene id; any other node kind contributes the
         // scene ids of its direct children, skipping children without one.
-        var sceneIds = SelectedDeckNode.Kind == SidebarNodeKind.Scene
+        var sceneIds = SelectedDeckNode.Kind == DeckNodeKind.SceneReference
             ? SelectedDeckNode.SceneId is Guid id ? new HashSet<Guid> { id } : new HashSet<Guid>()
             : SelectedDeckNode.Children.Select(child => child.SceneId).OfType<Guid>().ToHashSet();
 

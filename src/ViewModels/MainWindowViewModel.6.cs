@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using CommunityToolkit.Mvvm.Input;
 using PluginBrowser.Data;
 using PluginBrowser.Models;
 using PluginBrowser.Services;
@@ -252,6 +253,15 @@ public partial class MainWindowViewModel : ViewModelBase
         SelectedPlugin = Plugins.FirstOrDefault(product => product.Id == newProductId.Value)
             ?? FilteredPlugins.FirstOrDefault();
         StatusText = $"Split {installationName} from {sourceName}.";
+    }
+
+    [RelayCommand]
+    private void SplitSelectedInstallation()
+    {
+        if (SelectedInstallation is not null)
+        {
+            SplitInstallationFromSelectedProduct(SelectedInstallation);
+        }
     }
 
     public void AddCategoryRuleToSelectedSceneBlock(CategoryNodeViewModel category)

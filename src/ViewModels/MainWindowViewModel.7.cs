@@ -157,7 +157,7 @@ public partial class MainWindowViewModel : ViewModelBase
         LoadCategoriesFromStore();
         SelectedCategory = FindCategoryById(id) ?? Categories.FirstOrDefault();
         AssignmentCategory = CategoryOptions.FirstOrDefault(category => category.Id == id) ?? AssignmentCategory;
-        RefreshFilteredPlugins(keepSelection: false);
+        RefreshFilteredPlugins();
     }
 
     private void DeleteCategoryByIdAndRefresh(Guid id)
@@ -172,13 +172,13 @@ public partial class MainWindowViewModel : ViewModelBase
         // selections reset to the first entry, or to null when none remain.
         SelectedCategory = Categories.FirstOrDefault();
         AssignmentCategory = CategoryOptions.FirstOrDefault();
-        RefreshFilteredPlugins(keepSelection: false);
+        RefreshFilteredPlugins();
         RefreshSelectedPluginCategories();
     }
 
     private void RestoreWorkingPluginAfterCategoryEdit(PluginProduct? workingPlugin)
     {
-        RefreshFilteredPlugins(keepSelection: false);
+        RefreshFilteredPlugins();
 
         if (workingPlugin is null)
             return;

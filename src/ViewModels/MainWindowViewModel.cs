@@ -98,13 +98,21 @@ public partial class MainWindowViewModel : ViewModelBase
     private DeckNodeViewModel? _selectedDeckNode;
 
     [ObservableProperty]
-    private SceneBlockMatchMode _selectedSceneBlockMatchMode;
+    private SceneBlockMatchMode _selectedSceneBlockMatchMode = SceneBlockMatchMode.All;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanRemoveSelectedHostedProduct))]
     [NotifyPropertyChangedFor(nameof(CanShowSelectedHostedProduct))]
     [NotifyCanExecuteChangedFor(nameof(ShowSelectedHostedProductCommand))]
     private PluginProduct? _selectedHostedProduct;
+
+    /// <summary>
+    /// The installation row chosen in the product inspector; its Split button acts on this one.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasSelectedInstallation))]
+    [NotifyCanExecuteChangedFor(nameof(SplitSelectedInstallationCommand))]
+    private PluginInstallation? _selectedInstallation;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanAssignSelectedPluginToCategory))]
@@ -126,9 +134,13 @@ public partial class MainWindowViewModel : ViewModelBase
     private bool _isScanning;
 
     [ObservableProperty]
-    private ScanProfile _selectedScanProfile;
+    private ScanProfile _selectedScanProfile = ScanProfile.CurrentOS;
 
     public string DatabasePath => _catalogStore.DatabasePath;
+
+    public string AppVersion => "Version " + (typeof(MainWindowViewModel).Assembly.GetName().Version?.ToString(3) ?? "1.0.0");
+
+    public bool HasSelectedInstallation => SelectedInstallation is not null;
 
     public bool HasPlugins => Plugins.Count > 0;
 

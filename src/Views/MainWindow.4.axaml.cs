@@ -19,7 +19,7 @@ public partial class MainWindow : Window
 {
     private Control BuildPluginRow()
     {
-        // Row bindings ("ImagePath", "Name", "IsFavorite" and so on) all resolve against the row's
+        // Row bindings ("ImagePath", "DisplayName", "IsFavorite" and so on) all resolve against the row's
         // DataContext, which the caller supplies.
         var row = new Border
         {
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         symbol.Bind(Visual.IsVisibleProperty, new Binding("ImagePath") { Converter = ImagePathMissingConverter.Instance });
         symbol.Child = new Image
         {
-            Source = new Bitmap(AssetLoader.Open(new Uri("avares://LormeTix/Assets/LormeTixSimpleSymbol.png"))),
+            Source = new Bitmap(AssetLoader.Open(new Uri("avares://PluginBrowser/Assets/LormeTixSimpleSymbol.png"))),
             Stretch = Stretch.Uniform
         };
         main.Children.Add(symbol);
@@ -116,18 +116,18 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         Grid.SetColumn(name, 1);
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         title.Children.Add(name);
 
-        info.Children.Add(CreateDetailLine("Vendor", 0.7));
-        info.Children.Add(CreateDetailLine("Category", 0.62));
-        info.Children.Add(CreateDetailLine("FilePath", 0.7));
+        info.Children.Add(CreateDetailLine("VendorSummary", 0.7));
+        info.Children.Add(CreateDetailLine("CategorySummary", 0.62));
+        info.Children.Add(CreateDetailLine("AvailabilitySummary", 0.7));
 
-        var notice = CreateDetailLine("Notice", 0.78);
+        var notice = CreateDetailLine("CategoryContextSummary", 0.78);
         notice.FontWeight = FontWeight.SemiBold;
-        // Hidden when Notice is null or empty so it leaves no blank line or spacing gap in the
+        // Hidden when CategoryContextSummary is null or empty so it leaves no blank line or spacing gap in the
         // stack.
-        notice.Bind(Visual.IsVisibleProperty, new Binding("Notice") { Converter = StringConverters.IsNotNullOrEmpty });
+        notice.Bind(Visual.IsVisibleProperty, new Binding("CategoryContextSummary") { Converter = StringConverters.IsNotNullOrEmpty });
         info.Children.Add(notice);
 
         info.Children.Add(CreateDetailLine("Description", 0.62));
@@ -146,7 +146,7 @@ public partial class MainWindow : Window
             TextAlignment = TextAlignment.Right,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        version.Bind(TextBlock.TextProperty, new Binding("Version") { StringFormat = "Version: {0}" });
+        version.Bind(TextBlock.TextProperty, new Binding("VersionSummary") { StringFormat = "Version: {0}" });
         side.Children.Add(version);
 
         var format = new TextBlock
@@ -154,7 +154,7 @@ public partial class MainWindow : Window
             Opacity = 0.62,
             TextAlignment = TextAlignment.Right
         };
-        format.Bind(TextBlock.TextProperty, new Binding("Format"));
+        format.Bind(TextBlock.TextProperty, new Binding("FormatSummary"));
         side.Children.Add(format);
 
         return row;

@@ -8,16 +8,11 @@ namespace PluginBrowser.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Shared click handler for every row's Split button; it acts on the view model's selected
     /// installation, not on the row whose button was pressed.
     /// </summary>
-    private void SplitInstallationButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void SplitInstallationButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (DataContext is not MainWindowViewModel viewModel || !viewModel.HasSelectedInstallation)
         {
@@ -26,11 +21,11 @@ public partial class MainWindow : Window
 
         // Prefers the name from the Installations list matched by id, falls back to the selected
         // item's own name, then to a generic phrase so the prompt never shows an empty name.
-        var installationName = viewModel.Installations.FirstOrDefault(item => item.Id == viewModel.SelectedInstallation?.Id)?.Name
+        var installationName = viewModel.SelectedPluginInstallations.FirstOrDefault(item => item.Id == viewModel.SelectedInstallation?.Id)?.Name
             ?? viewModel.SelectedInstallation?.Name
             ?? "this installation";
 
-        var confirmed = ShowConfirmationModal(
+        var confirmed = await ShowConfirmationModal(
             "Split Installation",
             $"Split \"{installationName}\" into its own product? This will prepare the installed version identity for separate identification. Use Create Product afterward to create the product record.",
             "Split");
@@ -42,18 +37,6 @@ public partial class MainWindow : Window
         }
 
         viewModel.SplitSelectedInstallationCommand.Execute(null);
-    }
-
-    protected override void OnDataContextChanged(EventArgs e)
-    {
-        base.OnDataContextChanged(e);
-
-        if (DataContext is MainWindowViewModel viewModel)
-        {
-            // A new handler is attached each time the data context becomes a view model and none
-            // is ever removed, so re-assigning the same view model adds a duplicate subscription.
-            viewModel.UnknownVendorFilterRequested += () => { UnknownVendorStatusChip.SetCurrentValue(Control.IsEnabledProperty, true); };
-        }
     }
 
     private TextBlock BuildInstallationNameTemplate()
@@ -101,7 +84,7 @@ public partial class MainWindow : Window
 
         var pathText = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Path"),
+            [!TextBlock.TextProperty] = new Binding("FilePath"),
             TextWrapping = TextWrapping.Wrap,
             Opacity = 0.72
         };

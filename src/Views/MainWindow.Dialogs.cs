@@ -74,13 +74,61 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Shows a modal question and resolves true only when the confirming button was clicked.
+    /// </summary>
+    private async Task<bool> ShowConfirmationModal(string title, string message, string confirmText)
+    {
+        var result = false;
+        var dialog = new Window
+        {
+            Title = title,
+            Width = 460,
+            Height = 240,
+            MinWidth = 420,
+            MinHeight = 220,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner
+        };
+
+        var grid = new Grid { Margin = new Thickness(18), RowDefinitions = new RowDefinitions("*,Auto") };
+        grid.Children.Add(new StackPanel
+        {
+            Spacing = 10,
+            Children =
+            {
+                new TextBlock { Text = title, FontSize = 18, FontWeight = FontWeight.SemiBold },
+                new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap }
+            }
+        });
+
+        var buttons = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Spacing = 8
+        };
+        Grid.SetRow(buttons, 1);
+        grid.Children.Add(buttons);
+
+        var cancel = new Button { Content = "Cancel", Padding = new Thickness(16, 7) };
+        var confirm = new Button { Content = confirmText, Padding = new Thickness(16, 7) };
+        buttons.Children.Add(cancel);
+        buttons.Children.Add(confirm);
+        cancel.Click += (_, _) => dialog.Close();
+        confirm.Click += (_, _) => { result = true; dialog.Close(); };
+
+        dialog.Content = grid;
+        await dialog.ShowDialog(this);
+        return result;
+    }
+
+    /// <summary>
     /// Returns the entered text, or null when the dialog is cancelled or the text is empty or
     /// whitespace only.
     /// </summary>
     private async Task<string?> PromptTextAsync(string title, string placeholder)
     {
         string? result = null;
-        var textBox = new TextBox { PlaceholderText = placeholder, MinWidth = 320 };
+        var textBox = new TextBox { Watermark = placeholder, MinWidth = 320 };
         var dialog = new Window
         {
             Title = title,

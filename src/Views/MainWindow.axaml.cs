@@ -46,6 +46,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        InitializeTemplatesAndDropTargets();
     }
 
     private void MainWindow_Opened(object? sender, EventArgs e)
@@ -222,7 +223,7 @@ public partial class MainWindow : Window
         // effect.
         e.Handled = true;
 
-        var confirmed = await ConfirmDeleteSelectedItemAsync(viewModel.SelectedDeleteItemDescription, viewModel.SelectedDeleteUndoWarningText);
+        var confirmed = await ConfirmDeleteAsync(viewModel.SelectedDeleteItemDescription, viewModel.SelectedDeleteUndoWarningText);
         if (confirmed)
         {
             viewModel.DeleteSelectedItem();
@@ -239,7 +240,7 @@ public partial class MainWindow : Window
         // The name is captured before awaiting the dialog, so the message matches the product that
         // was selected when the button was pressed.
         var productName = viewModel.SelectedHostedProduct.DisplayName;
-        var confirmed = await ConfirmDeleteSelectedItemAsync(
+        var confirmed = await ConfirmDeleteAsync(
             $"hosted content \"{productName}\"",
             "This removes its categories, tags, presets, and scene references. This action cannot currently be undone.");
 
@@ -258,7 +259,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var confirmed = await ConfirmDeleteSelectedItemAsync(
+        var confirmed = await ConfirmDeleteAsync(
             $"hosted content \"{product.DisplayName}\"",
             "This removes its categories, tags, presets, and scene references. This action cannot currently be undone.");
 
@@ -348,7 +349,7 @@ public partial class MainWindow : Window
             ? "No scan locations configured for this profile."
             : string.Join(Environment.NewLine, viewModel.ScanLocations);
 
-        await ShowInfoDialogAsync("Scan Locations", $"Profile: {viewModel.SelectedScanProfile}{Environment.NewLine}{Environment.NewLine}{text}");
+        await ShowMessageAsync("Scan Locations", $"Profile: {viewModel.SelectedScanProfile}{Environment.NewLine}{Environment.NewLine}{text}");
     }
 
     private async void ConfigureScanLocationsMenuItem_Click(object? sender, RoutedEventArgs e)
@@ -361,7 +362,7 @@ public partial class MainWindow : Window
         var rootTextBox = new TextBox
         {
             Text = viewModel.ScanRootFolder,
-            PlaceholderText = "Optional root folder, for example E:\\MacBackup"
+            Watermark = "Optional root folder, for example E:\\MacBackup"
         };
 
         var customLocationsTextBox = new TextBox
@@ -370,7 +371,7 @@ public partial class MainWindow : Window
             AcceptsReturn = true,
             TextWrapping = TextWrapping.NoWrap,
             MinHeight = 120,
-            PlaceholderText = "One custom scan path per line"
+            Watermark = "One custom scan path per line"
         };
 
         var browseButton = new Button
