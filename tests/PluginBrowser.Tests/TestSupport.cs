@@ -25,7 +25,7 @@ public sealed class TempDataFolder : IDisposable
 
     public TempDataFolder()
     {
-        Path = Directory.CreateTempSubdirectory("pluginbrowser-test-").FullName;
+        Path = Directory.CreateTempSubdirectory("pbtest").FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path);
     }
 
@@ -44,4 +44,41 @@ public sealed class TempDataFolder : IDisposable
         {
         }
     }
+}
+
+/// <summary>
+/// Makes plug-in files and bundles in a folder and scans it the way the Scan menu does (Linux
+/// profile with the folder as its custom location).
+/// </summary>
+public static class TestLibrary
+{
+    public static string MakePlugins(string folder, params string[] names)
+    {
+        foreach (var name in names)
+        {
+            var path = System.IO.Path.Combine(folder, name.TrimEnd('/'));
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+            if (name.EndsWith('/'))
+            {
+                Directory.CreateDirectory(path);
+            }
+            else
+            {
+                File.WriteAllText(path, "");
+            }
+        }
+
+        return folder;
+    }
+
+    public static async Task<ViewModels.MainWindowViewModel> ScanAsync(TempDataFolder data, params string[] names)
+    {
+        var viewModel = new ViewModels.MainWindowViewModel { SelectedScanProfile = Models.ScanProfile.Linux };
+        viewModel.SaveScanSettingsForSelectedProfile("", MakePlugins(data.Combine("plugins"), names));
+        await viewModel.ScanKnownLocationsCommand.ExecuteAsync(null);
+        return viewModel;
+    }
+
+    public static Models.PluginProduct Product(this ViewModels.MainWindowViewModel viewModel, string name)
+        => viewModel.Plugins.Single(product => product.Name == name);
 }
