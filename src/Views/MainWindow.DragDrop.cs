@@ -26,7 +26,7 @@ public partial class MainWindow
 
     private async void PluginRow_PointerMoved(object? sender, PointerEventArgs e)
     {
-        if (_draggedPlugin is not { } plugin || !HasPassedDragStartDistance(e))
+        if (_draggedPlugin is not { } plugin || _isDraggingPlugin || !HasPassedDragStartDistance(e))
         {
             return;
         }
