@@ -3,7 +3,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
-using Avalonia.Layout;
+using Avalonia;
+using Avalonia.VisualTree;
 using Avalonia.Platform.Storage;
 using PluginBrowser.Models;
 using PluginBrowser.ViewModels;
@@ -30,6 +31,15 @@ public partial class MainWindow
         SceneTree.ItemTemplate = new FuncTreeDataTemplate<SceneNodeViewModel>((_, _) => CreateSceneNodeTemplate(), node => node.Children);
         ProductList.ItemTemplate = new FuncDataTemplate<PluginProduct>((_, _) => BuildPluginRow());
         InstallationList.ItemTemplate = new FuncDataTemplate<PluginInstallation>((_, _) => BuildInstallationRowTemplate());
+        // A press anywhere in a row, its Split button included, selects that row first, since Split
+        // acts on the selected installation.
+        InstallationList.AddHandler(PointerPressedEvent, (_, e) =>
+        {
+            if ((e.Source as Visual)?.FindAncestorOfType<ListBoxItem>(includeSelf: true)?.DataContext is PluginInstallation installation)
+            {
+                InstallationList.SelectedItem = installation;
+            }
+        }, RoutingStrategies.Tunnel);
         SuggestionList.ItemTemplate = new FuncDataTemplate<CategorySuggestionViewModel>((_, _) => (Control)XamlClosure_1.Build_9(services));
         BatchSuggestionList.ItemTemplate = new FuncDataTemplate<BatchCategorySuggestionViewModel>((_, _) =>
         {

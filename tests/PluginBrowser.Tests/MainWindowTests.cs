@@ -102,15 +102,16 @@ public sealed class MainWindowTests
         var viewModel = await TestLibrary.ScanAsync(data, "Alpha.vst3/", "Alpha.clap");
         var window = Open(viewModel);
         viewModel.SelectedPlugin = viewModel.Product("Alpha");
-        viewModel.SelectedInstallation = viewModel.SelectedPluginInstallations.Single(installation => installation.Format == Models.PluginFormat.Clap);
         Dispatcher.UIThread.RunJobs();
-        var splitButton = Buttons(Named<ListBox>(window, "InstallationList")).First(button => Equals(button.Content, "Split"));
+        var clapRow = Named<ListBox>(window, "InstallationList").GetVisualDescendants().OfType<ListBoxItem>()
+            .Single(row => row.DataContext is Models.PluginInstallation { Format: Models.PluginFormat.Clap });
+        var splitButton = Buttons(clapRow).Single(button => Equals(button.Content, "Split"));
 
-        Click(splitButton);
+        Press(window, splitButton);
         Answer(window, "Cancel");
         Assert.Single(viewModel.Plugins);
 
-        Click(splitButton);
+        Press(window, splitButton);
         Answer(window, "Split");
         Assert.Equal(["VST3", "CLAP"], viewModel.Plugins.Select(product => product.FormatSummary).Order().Reverse());
     }
@@ -151,6 +152,16 @@ public sealed class MainWindowTests
         viewModel.CategoryOptions.Single(category => category.Name == name);
 
     private static IEnumerable<Button> Buttons(Visual parent) => parent.GetVisualDescendants().OfType<Button>();
+
+    /// <summary>
+    /// Presses and releases the left mouse button over the middle of the control.
+    /// </summary>
+    private static void Press(Window window, Control control)
+    {
+        var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+    }
 
     private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
