@@ -539,8 +539,6 @@ public sealed class PluginCatalogStore
         {
             var id = ("$id", (object?)categoryId.ToString());
             Execute(connection, "DELETE FROM product_categories WHERE category_id = $id", id);
-            Execute(connection, "DELETE FROM scene_rules WHERE kind = $kind AND target_id = $id",
-                id, ("$kind", SceneRuleKind.IncludeCategory.ToString()));
             Execute(connection, "DELETE FROM categories WHERE id = $id", id);
         }
 
@@ -704,23 +702,7 @@ public sealed class PluginCatalogStore
                 }
             }
 
-            var deckIds = new List<Guid>();
-            using (var command = Command(connection, "SELECT DISTINCT deck_id FROM deck_scenes WHERE scene_id = $scene",
-                ("$scene", node.Id.ToString())))
-            using (var reader = command.ExecuteReader())
-            {
-                while (reader.Read())
-                {
-                    deckIds.Add(ReadGuid(reader, 0));
-                }
-            }
-
-            Execute(connection, "DELETE FROM deck_scenes WHERE scene_id = $scene", ("$scene", node.Id.ToString()));
-            foreach (var deckId in deckIds)
-            {
-                RenumberDeck(connection, deckId);
-            }
-
+            // Deck references stay: a deck keeps an entry for a scene that no longer exists.
             Execute(connection, "DELETE FROM scenes WHERE id = $scene", ("$scene", node.Id.ToString()));
         }
         else

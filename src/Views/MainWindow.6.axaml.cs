@@ -27,7 +27,7 @@ public partial class MainWindow : Window
 
         var confirmed = await ShowConfirmationModal(
             "Split Installation",
-            $"Split \"{installationName}\" into its own product? This will prepare the installed version identity for separate identification. Use Create Product afterward to create the product record.",
+            $"Split \"{installationName}\" into its own product? The installation moves to a new product record.",
             "Split");
         // Cancelling the modal leaves the installation untouched; the command runs only after an
         // explicit confirmation.

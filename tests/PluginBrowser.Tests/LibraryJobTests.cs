@@ -117,10 +117,16 @@ public sealed class LibraryJobTests
         viewModel.AssignSelectedPluginToCategoryCommand.Execute(null);
         Assert.Equal("Effects / Delay", viewModel.SelectedPluginCategoryText);
 
+        viewModel.AddScene("Set");
+        viewModel.AddSceneBlock(viewModel.Scenes.Single(), "Echoes");
+        viewModel.AddCategoryRuleToSceneBlock(viewModel.CategoryOptions.Single(category => category.Name == "Effects"), viewModel.Scenes.Single().Children.Single());
         viewModel.RemoveCategory(viewModel.CategoryOptions.Single(category => category.Name == "Effects"));
         Assert.Equal("Unsorted", SelectedCategoryTextOf(viewModel, alpha));
         viewModel.UndoLastActionCommand.Execute(null);
         Assert.Equal("Effects / Delay", SelectedCategoryTextOf(viewModel, alpha));
+        viewModel.SelectedSceneNode = viewModel.Scenes.Single().Children.Single();
+        Assert.Equal(["Alpha"], viewModel.FilteredPlugins.Select(product => product.Name));
+        viewModel.SelectedCategory = viewModel.Categories.First(category => category.IsAllProducts);
 
         var delay = viewModel.CategoryOptions.Single(category => category.Name == "Delay");
         viewModel.MovePluginToCategory(viewModel.Product("Alpha"), viewModel.GetPluginMoveSourceCategory(viewModel.Product("Alpha")), tools);

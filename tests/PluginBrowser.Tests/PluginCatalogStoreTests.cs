@@ -99,7 +99,7 @@ public sealed class PluginCatalogStoreTests : IDisposable
     }
 
     [Fact]
-    public void Categories_load_as_a_sorted_tree_and_delete_with_their_references()
+    public void Categories_load_as_a_sorted_tree_and_delete_with_their_assignments()
     {
         Guid effects = G(), reverb = G(), synths = G(), block = G();
         _store.AddCategory(synths, null, "synths");
@@ -119,7 +119,7 @@ public sealed class PluginCatalogStoreTests : IDisposable
         _store.DeleteCategories([effects, reverb]);
         Assert.Equal(["synths"], _store.LoadCategories().Select(c => c.Name));
         Assert.False(_store.LoadCategoryAssignments().ContainsKey(product));
-        Assert.Empty(_store.LoadSceneRules(block));
+        Assert.Equal(["Category: (missing)"], _store.LoadSceneRules(block).Select(rule => rule.DisplayText));
     }
 
     [Fact]
@@ -149,7 +149,7 @@ public sealed class PluginCatalogStoreTests : IDisposable
     }
 
     [Fact]
-    public void Deck_scenes_move_within_the_deck_and_deleting_a_scene_cascades()
+    public void Deck_scenes_move_within_the_deck_and_deleting_a_scene_cascades_to_its_blocks()
     {
         Guid deck = G(), a = G(), b = G(), outer = G(), inner = G();
         _store.AddScene(a, "A");
@@ -175,7 +175,7 @@ public sealed class PluginCatalogStoreTests : IDisposable
         Assert.Equal(["B"], _store.LoadScenes().Select(s => s.Name));
         Assert.Empty(_store.LoadSceneBlocks());
         Assert.Empty(_store.LoadSceneRules(inner));
-        Assert.Equal([(second, 0)], _store.LoadDeckScenes().Select(d => (d.Id, d.Position)));
+        Assert.Equal(["B", "(missing)"], Order());
 
         _store.DeleteDeckNode(new DeckNodeViewModel(deck, DeckNodeKind.Deck, "", deck));
         Assert.Empty(_store.LoadDecks());
