@@ -191,7 +191,7 @@ public partial class MainWindow
             WindowStartupLocation = WindowStartupLocation.CenterOwner
         };
         var grid = new Grid { Margin = new Thickness(18), RowDefinitions = new RowDefinitions("*,Auto") };
-        grid.Children.Add(new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap });
+        grid.Children.Add(new ScrollViewer { Content = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap } });
 
         var ok = new Button { Content = "OK", Padding = new Thickness(16, 7), HorizontalAlignment = HorizontalAlignment.Right };
         Grid.SetRow(ok, 1);
