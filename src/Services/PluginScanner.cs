@@ -70,11 +70,8 @@ public sealed class PluginScanner
     /// </summary>
     public IReadOnlyList<PluginInstallation> Scan(IEnumerable<string> locations)
     {
-        ArgumentNullException.ThrowIfNull(locations);
-
         var scanTime = DateTime.UtcNow;
         var foundByPath = new Dictionary<string, PluginInstallation>(PathComparer);
-        var visitedFolders = new HashSet<string>(PathComparer);
 
         foreach (var location in locations)
         {
@@ -84,7 +81,7 @@ public sealed class PluginScanner
                 continue;
             }
 
-            ScanFolderTree(rootFolder, scanTime, foundByPath, visitedFolders);
+            ScanFolderTree(rootFolder, scanTime, foundByPath);
         }
 
         return foundByPath.Values
@@ -170,8 +167,7 @@ public sealed class PluginScanner
     }
 
     /// <summary>
-    /// Returns the full path of the location when it names an existing folder, expanding a
-    /// leading "~" to the home folder; otherwise null.
+    /// Returns the full path of the location when it names an existing folder; otherwise null.
     /// </summary>
     private static string? TryGetExistingFolder(string? location)
     {
@@ -181,17 +177,6 @@ public sealed class PluginScanner
         }
 
         var trimmedLocation = location.Trim();
-        if (trimmedLocation == "~" || trimmedLocation.StartsWith("~/", StringComparison.Ordinal) || trimmedLocation.StartsWith(@"~\", StringComparison.Ordinal))
-        {
-            var homeFolder = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            if (string.IsNullOrWhiteSpace(homeFolder))
-            {
-                return null;
-            }
-
-            trimmedLocation = Path.Join(homeFolder, trimmedLocation[1..].TrimStart('/', '\\'));
-        }
-
         try
         {
             return Directory.Exists(trimmedLocation) ? Path.GetFullPath(trimmedLocation) : null;
@@ -205,8 +190,7 @@ public sealed class PluginScanner
     private static void ScanFolderTree(
         string rootFolder,
         DateTime scanTime,
-        Dictionary<string, PluginInstallation> foundByPath,
-        HashSet<string> visitedFolders)
+        Dictionary<string, PluginInstallation> foundByPath)
     {
         // A location that is itself a bundle is one installation.
         if (TryGetBundleFormat(rootFolder, out var rootFormat))
@@ -222,13 +206,6 @@ public sealed class PluginScanner
         {
             var folder = pendingFolders.Pop();
 
-            // Symbolic links are followed, but each real folder is walked once, which also stops
-            // link cycles.
-            if (!visitedFolders.Add(GetFolderIdentity(folder)))
-            {
-                continue;
-            }
-
             List<string> subfolders;
             List<string> files;
             try
@@ -243,11 +220,6 @@ public sealed class PluginScanner
 
             foreach (var subfolder in subfolders)
             {
-                if (IsAppleDoubleName(subfolder))
-                {
-                    continue;
-                }
-
                 if (TryGetBundleFormat(subfolder, out var bundleFormat))
                 {
                     AddInstallation(foundByPath, subfolder, bundleFormat, isBundle: true, scanTime);
@@ -261,51 +233,12 @@ public sealed class PluginScanner
             var isVst2Folder = IsVst2Folder(folder);
             foreach (var file in files)
             {
-                if (TryGetSingleFileFormat(file, isVst2Folder, out var fileFormat) && !IsBrokenLink(file))
+                if (TryGetSingleFileFormat(file, isVst2Folder, out var fileFormat))
                 {
                     AddInstallation(foundByPath, file, fileFormat, isBundle: false, scanTime);
                 }
             }
         }
-    }
-
-    private static string GetFolderIdentity(string folder)
-    {
-        try
-        {
-            var folderInfo = new DirectoryInfo(folder);
-            if (folderInfo.LinkTarget is not null)
-            {
-                return folderInfo.ResolveLinkTarget(returnFinalTarget: true)?.FullName ?? folderInfo.FullName;
-            }
-
-            return folderInfo.FullName;
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-            return folder;
-        }
-    }
-
-    private static bool IsBrokenLink(string file)
-    {
-        try
-        {
-            var fileInfo = new FileInfo(file);
-            return fileInfo.LinkTarget is not null && fileInfo.ResolveLinkTarget(returnFinalTarget: true)?.Exists != true;
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-            return true;
-        }
-    }
-
-    /// <summary>
-    /// macOS writes "._Name" side files on foreign file systems; they are never plug-ins.
-    /// </summary>
-    private static bool IsAppleDoubleName(string path)
-    {
-        return Path.GetFileName(path).StartsWith("._", StringComparison.Ordinal);
     }
 
     private static bool TryGetBundleFormat(string folder, out PluginFormat format)
@@ -319,7 +252,7 @@ public sealed class PluginScanner
     private static bool TryGetSingleFileFormat(string file, bool isVst2Folder, out PluginFormat format)
     {
         format = PluginFormat.Unknown;
-        if (IsAppleDoubleName(file) || !HasNameBeforeExtension(file))
+        if (!HasNameBeforeExtension(file))
         {
             return false;
         }
