@@ -486,8 +486,8 @@ public sealed class PluginCatalogStore
         var roots = new List<CategoryNodeViewModel>();
         foreach (var row in rows.Values.OrderBy(row => row.Name, StringComparer.OrdinalIgnoreCase).ThenBy(row => row.Id))
         {
-            // A category whose parent is gone, or whose parent chain loops, is shown at the top.
-            if (row.ParentId is Guid parentId && nodes.TryGetValue(parentId, out var parent) && !HasCycle(rows, row.Id))
+            // A category whose parent is gone is shown at the top.
+            if (row.ParentId is Guid parentId && nodes.TryGetValue(parentId, out var parent))
             {
                 parent.AddChild(nodes[row.Id]);
             }
@@ -1281,23 +1281,6 @@ public sealed class PluginCatalogStore
         return rows;
     }
 
-    private static bool HasCycle(Dictionary<Guid, CategoryRow> rows, Guid id)
-    {
-        var visited = new HashSet<Guid> { id };
-        var current = rows[id].ParentId;
-        while (current is Guid parentId && rows.TryGetValue(parentId, out var parent))
-        {
-            if (!visited.Add(parentId))
-            {
-                return true;
-            }
-
-            current = parent.ParentId;
-        }
-
-        return false;
-    }
-
     private static string? CategoryPath(Dictionary<Guid, CategoryRow> rows, Guid id)
     {
         if (!rows.ContainsKey(id))
@@ -1306,9 +1289,8 @@ public sealed class PluginCatalogStore
         }
 
         var names = new List<string>();
-        var visited = new HashSet<Guid>();
         Guid? current = id;
-        while (current is Guid currentId && rows.TryGetValue(currentId, out var row) && visited.Add(currentId))
+        while (current is Guid currentId && rows.TryGetValue(currentId, out var row))
         {
             names.Add(row.Name);
             current = row.ParentId;
