@@ -206,6 +206,22 @@ public partial class MainWindow
         }
     }
 
+    private void RemoveCategoryMenuItem_Click(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is { SelectedCategory: { } category } viewModel)
+        {
+            viewModel.RemoveCategory(category);
+        }
+    }
+
+    private void RemoveSceneNodeMenuItem_Click(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is { SelectedSceneNode: { } node } viewModel)
+        {
+            viewModel.RemoveSceneNode(node);
+        }
+    }
+
     private async void AddDeckButton_Click(object? sender, RoutedEventArgs e)
     {
         if (ViewModel is { } viewModel && await PromptTextAsync("Add Deck", "Deck name") is { } name)

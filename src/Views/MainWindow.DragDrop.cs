@@ -145,7 +145,8 @@ public partial class MainWindow
         var plugin = e.Data.Get(PluginProductDragFormat) as PluginProduct;
 
         if (ReferenceEquals(tree, CategoryTree) && plugin is not null &&
-            FindTreeViewItemFromSource(source)?.DataContext is CategoryNodeViewModel { IsSpecialNode: false } targetCategory)
+            FindTreeViewItemFromSource(source)?.DataContext is CategoryNodeViewModel { IsSpecialNode: false } targetCategory &&
+            !viewModel.ProductIsAssignedToCategory(plugin, targetCategory))
         {
             var copies = _draggedPluginCopiesToCategory || e.KeyModifiers.HasFlag(KeyModifiers.Control);
             if (apply && copies)
