@@ -30,6 +30,10 @@ namespace PluginBrowser.ViewModels
 
         partial void OnPluginIsHiddenChanged(bool value) => MarkPluginDetailsDirty();
 
+        /// <summary>
+        /// Changing any format, visibility, favourites or search filter rebuilds the list and keeps
+        /// the current product selected when it still matches.
+        /// </summary>
         partial void OnShowVst3Changed(bool value) => RefreshFilteredPlugins();
 
         partial void OnShowVst2Changed(bool value) => RefreshFilteredPlugins();
