@@ -7,7 +7,7 @@ using PluginBrowser.ViewModels;
 namespace PluginBrowser.Data;
 
 /// <summary>
-/// The library, kept in one SQLite file under LocalApplicationData/SceneDeck.
+/// The library, kept in one SQLite file in the program's data folder under LocalApplicationData.
 /// </summary>
 public sealed class PluginCatalogStore
 {

@@ -8,7 +8,7 @@ using PluginBrowser.ViewModels;
 namespace PluginBrowser.Tests;
 
 // JOBS.md 12-19 (scenes, decks, undo, navigation, export/import, reports, reset) through MainWindowViewModel.
-public sealed class SceneDeckJobTests
+public sealed class SceneAndDeckJobTests
 {
     private static readonly string[] Five = ["Alpha.vst3", "Beta.clap", "Gamma.lv2", "Big Reverb.vst3", "Delta.clap"];
 
