@@ -1503,7 +1503,7 @@ public sealed class PluginCatalogStore
         var root = document.RootElement;
         if (root.ValueKind != JsonValueKind.Object)
         {
-            throw new InvalidDataException("The file is not a library backup.");
+            throw new JsonException("The file is not a library backup.");
         }
 
         var products = new List<BackupProduct>();

@@ -429,6 +429,19 @@ public sealed class SceneAndDeckJobTests
         Assert.Equal(["Backup scene", "My scene"], mine.Scenes.Select(s => s.Name).Order());
     }
 
+    [Fact]
+    public async Task Import_refuses_a_json_file_that_is_not_a_backup_the_way_the_window_shows_it()
+    {
+        using var data = new TempDataFolder();
+        var vm = await OpenLibraryAsync(data, "Alpha.vst3");
+        var list = data.Combine("list.json");
+        File.WriteAllText(list, "[1, 2]");
+
+        // The Import menu shows a JsonException as "Import failed"; any other exception ends the program.
+        Assert.ThrowsAny<JsonException>(() => vm.PreviewLibraryImport(list));
+        Assert.Equal(["Alpha"], vm.Plugins.Select(p => p.Name));
+    }
+
     // job 17: DAWproject
 
     [Fact]
