@@ -313,6 +313,7 @@ public partial class MainWindowViewModel : ViewModelBase
         OnPropertyChanged(nameof(SwitchToSelectedProductHelpText));
         OnPropertyChanged(nameof(InspectorTitle));
         OnPropertyChanged(nameof(InspectorSubtitle));
+        OnPropertyChanged(nameof(CanDeleteSelectedItem));
     }
 
     [RelayCommand]

@@ -55,6 +55,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [NotifyCanExecuteChangedFor(nameof(SaveSelectedPluginMetadataCommand))]
     [NotifyCanExecuteChangedFor(nameof(AddHostedProductCommand))]
     [NotifyCanExecuteChangedFor(nameof(ShowSelectedPluginHostCommand))]
+    [NotifyPropertyChangedFor(nameof(CanDeleteSelectedItem))]
     private PluginProduct? _selectedPlugin;
 
     [ObservableProperty]
@@ -73,6 +74,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(CanAddChildCategory))]
     [NotifyPropertyChangedFor(nameof(CanRemoveSelectedCategory))]
     [NotifyPropertyChangedFor(nameof(CategoryProductBreakdownText))]
+    [NotifyPropertyChangedFor(nameof(CanDeleteSelectedItem))]
     private CategoryNodeViewModel? _selectedCategory;
 
     /// <summary>
@@ -87,6 +89,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(HasSelectedSceneNode))]
     [NotifyPropertyChangedFor(nameof(CanExportSelectedSceneAsDawProject))]
     [NotifyPropertyChangedFor(nameof(HasInspectorContext))]
+    [NotifyPropertyChangedFor(nameof(CanDeleteSelectedItem))]
     private SceneNodeViewModel? _selectedSceneNode;
 
     [ObservableProperty]
@@ -95,6 +98,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(CanEditSelectedDeck))]
     [NotifyPropertyChangedFor(nameof(CanRemoveSelectedDeckNode))]
     [NotifyPropertyChangedFor(nameof(CanMoveSelectedDeckScene))]
+    [NotifyPropertyChangedFor(nameof(CanDeleteSelectedItem))]
     private DeckNodeViewModel? _selectedDeckNode;
 
     [ObservableProperty]
@@ -120,14 +124,17 @@ public partial class MainWindowViewModel : ViewModelBase
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanRemoveSelectedPluginFromCategory))]
+    [NotifyPropertyChangedFor(nameof(CanDeleteSelectedItem))]
     private CategoryNodeViewModel? _removalCategory;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanRemoveSelectedTag))]
+    [NotifyPropertyChangedFor(nameof(CanDeleteSelectedItem))]
     private TagInfo? _selectedTag;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanRemoveSelectedSceneRule))]
+    [NotifyPropertyChangedFor(nameof(CanDeleteSelectedItem))]
     private SceneRuleInfo? _selectedSceneRule;
 
     [ObservableProperty]

@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using PluginBrowser.ViewModels;
@@ -117,11 +118,12 @@ public sealed class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task Delete_key_asks_then_removes_and_ctrl_z_and_ctrl_y_undo_and_redo()
+    public async Task Delete_key_and_menu_item_ask_then_remove_and_ctrl_z_and_ctrl_y_undo_and_redo()
     {
         using var data = new TempDataFolder();
         var viewModel = await TestLibrary.ScanAsync(data, "Alpha.vst3/");
         var window = Open(viewModel);
+        var deleteMenuItem = window.GetLogicalDescendants().OfType<MenuItem>().Single(item => Equals(item.Header, "Delete Selected Item..."));
         viewModel.SelectedPlugin = viewModel.Product("Alpha");
         viewModel.NewTagName = "bright";
         viewModel.AddTagToSelectedPluginCommand.Execute(null);
@@ -131,10 +133,18 @@ public sealed class MainWindowTests
         Assert.Contains("tag \"bright\"", Dialog(window).GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text).First(text => text!.StartsWith("Delete tag")));
         Answer(window, "Delete");
         Assert.Empty(viewModel.SelectedPluginTags);
+        Assert.False(deleteMenuItem.IsEnabled);
 
         window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
         Assert.Equal(["bright"], viewModel.SelectedPluginTags.Select(tag => tag.Name));
         window.KeyPressQwerty(PhysicalKey.Y, RawInputModifiers.Control);
+        Assert.Empty(viewModel.SelectedPluginTags);
+
+        window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
+        viewModel.SelectedTag = viewModel.SelectedPluginTags.Single();
+        Assert.True(deleteMenuItem.IsEnabled);
+        deleteMenuItem.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Answer(window, "Delete");
         Assert.Empty(viewModel.SelectedPluginTags);
     }
 
