@@ -416,7 +416,13 @@ public partial class MainWindowViewModel : ViewModelBase
         PluginDetailsAreDirty = false;
         StatusText = $"Auto-saved metadata for {product.DisplayName}.";
         // Saved edits such as hidden or favourite can move the product out of the current filter.
-        // If it is no longer listed, the refresh clears the selection and it stays cleared.
+        // If it is no longer listed, the refresh clears the selection and it stays cleared. A save
+        // made while the list refreshes leaves the listing to that refresh.
+        if (_isRefreshingFilteredPlugins)
+        {
+            return;
+        }
+
         RefreshFilteredPlugins(autoSelectFirstWhenNeeded: false);
         SelectedPlugin = FilteredPlugins.FirstOrDefault(candidate => candidate.Id == product.Id)
             ?? SelectedPlugin;
@@ -424,8 +430,14 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private void RefreshFilteredPlugins(bool autoSelectFirstWhenNeeded = true)
     {
-        var filteredPlugins = GetProductsForCurrentSelection().ToList();
+        // Clearing the list empties the product list's selection, which reaches SelectedPlugin as null
+        // (pending edits are saved then, under the flag, so that save does not refresh again); the
+        // product selected before is chosen again below while it is still listed.
+        var selectedPlugin = SelectedPlugin;
+        _isRefreshingFilteredPlugins = true;
         FilteredPlugins.Clear();
+        _isRefreshingFilteredPlugins = false;
+        var filteredPlugins = GetProductsForCurrentSelection().ToList();
         foreach (var plugin in filteredPlugins)
         {
             plugin.CategorySummary = BuildProductCategorySummary(plugin);
@@ -444,9 +456,11 @@ public partial class MainWindowViewModel : ViewModelBase
             _isRefreshingFilteredPlugins = true;
             try
             {
-                SelectedPlugin = autoSelectFirstWhenNeeded && CanAutoSelectProductForCurrentInspector()
-                    ? FilteredPlugins.FirstOrDefault()
-                    : null;
+                SelectedPlugin = selectedPlugin is not null && FilteredPlugins.Contains(selectedPlugin)
+                    ? selectedPlugin
+                    : autoSelectFirstWhenNeeded && CanAutoSelectProductForCurrentInspector()
+                        ? FilteredPlugins.FirstOrDefault()
+                        : null;
             }
             finally
             {

@@ -80,6 +80,25 @@ public sealed class MainWindowTests
     }
 
     [AvaloniaFact]
+    public async Task A_format_toggle_keeps_the_selected_product_and_its_edits_while_it_is_still_listed()
+    {
+        using var data = new TempDataFolder();
+        var viewModel = await TestLibrary.ScanAsync(data, "Alpha.vst3/", "Beta.clap", "Gamma.clap");
+        var window = Open(viewModel);
+        var productList = Named<ListBox>(window, "ProductList");
+        productList.SelectedItem = viewModel.Product("Gamma");
+        viewModel.PluginDescription = "typed, not saved yet";
+
+        window.GetVisualDescendants().OfType<CheckBox>().Single(box => Equals(box.Content, "VST3")).IsChecked = false;
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(["Beta", "Gamma"], viewModel.FilteredPlugins.Select(product => product.Name));
+        Assert.Same(viewModel.Product("Gamma"), viewModel.SelectedPlugin);
+        Assert.Same(viewModel.Product("Gamma"), productList.SelectedItem);
+        Assert.Equal(("Gamma", "typed, not saved yet"), (viewModel.PluginName, viewModel.PluginDescription));
+    }
+
+    [AvaloniaFact]
     public async Task The_suggestion_Apply_button_assigns_its_category()
     {
         using var data = new TempDataFolder();
