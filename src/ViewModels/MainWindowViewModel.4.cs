@@ -368,13 +368,14 @@ public partial class MainWindowViewModel : ViewModelBase
 
         plugin.IsFavorite = isFavorite;
         // Favourite changes are saved at once and do not go through the dirty editor path; the
-        // editor checkbox is synced and its dirty flag cleared so the change is not saved a second
-        // time.
+        // editor checkbox is synced and the dirty flag kept as it was, so pending text edits are
+        // still saved while the favourite alone is not counted as an edit.
         _catalogStore.SavePluginMetadata(plugin);
         if (SelectedPlugin?.Id == productId)
         {
+            var detailsWereDirty = PluginDetailsAreDirty;
             PluginIsFavorite = isFavorite;
-            PluginDetailsAreDirty = false;
+            PluginDetailsAreDirty = detailsWereDirty;
         }
         RefreshFilteredPlugins(autoSelectFirstWhenNeeded: false);
         // The product is reselected only if it is still listed; unfavouriting with favourites-only

@@ -92,12 +92,14 @@ public sealed class LibraryJobTests
         viewModel.PluginName = " ";
 
         viewModel.SelectedPlugin = viewModel.Product("Beta");
+        viewModel.PluginDescription = "Warm pads";
         viewModel.ToggleProductFavorite(viewModel.Product("Beta"));
+        viewModel.SelectedPlugin = viewModel.Product("Alpha");
 
         var restarted = new MainWindowViewModel();
         var alpha = restarted.Product("Alpha");
         Assert.Equal(("Acme", "Clean boosts"), (alpha.Vendor, alpha.UseCase));
-        Assert.True(restarted.Product("Beta").IsFavorite);
+        Assert.Equal((true, "Warm pads"), (restarted.Product("Beta").IsFavorite, restarted.Product("Beta").Description));
     }
 
     [Fact]
