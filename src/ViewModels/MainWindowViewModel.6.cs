@@ -128,16 +128,20 @@ public partial class MainWindowViewModel : ViewModelBase
             _catalogStore.DeleteCategoryAssignment(plugin.Id, sourceCategory.Id);
         }
 
-        GetCategoryIds(plugin.Id).Add(targetCategory.Id);
+        var targetAdded = GetCategoryIds(plugin.Id).Add(targetCategory.Id);
         _catalogStore.SaveCategoryAssignment(plugin.Id, targetCategory.Id);
-        // Undo removes the target before restoring the source, and redo mirrors that order. With a
-        // null source, undo only drops the target, leaving the plugin with whatever other
-        // categories it had.
+        // Undo removes the target before restoring the source, and redo mirrors that order. A
+        // target the plugin already had before the move is kept. With a null source, undo only
+        // drops the target, leaving the plugin with whatever other categories it had.
         PushUndoAction(new UndoAction(
             $"Move {plugin.DisplayName}",
             () =>
             {
-                RemoveCategoryAssignmentAndRefresh(plugin.Id, targetCategory.Id);
+                if (targetAdded)
+                {
+                    RemoveCategoryAssignmentAndRefresh(plugin.Id, targetCategory.Id);
+                }
+
                 if (sourceCategory is not null)
                 {
                     AddCategoryAssignmentAndRefresh(plugin.Id, sourceCategory.Id);

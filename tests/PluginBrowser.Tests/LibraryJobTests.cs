@@ -142,7 +142,7 @@ public sealed class LibraryJobTests
     }
 
     [Fact]
-    public async Task Move_source_is_the_selected_category_else_the_only_one_else_none()
+    public async Task Move_source_is_the_selected_category_else_the_only_one_else_none_and_undo_keeps_a_target_it_had()
     {
         using var data = new TempDataFolder();
         var viewModel = await TestLibrary.ScanAsync(data, "Alpha.vst3/");
@@ -158,6 +158,11 @@ public sealed class LibraryJobTests
         Assert.Null(viewModel.GetPluginMoveSourceCategory(viewModel.Product("Alpha")));
         viewModel.SelectedCategory = b;
         Assert.Same(b, viewModel.GetPluginMoveSourceCategory(viewModel.Product("Alpha")));
+
+        viewModel.MovePluginToCategory(viewModel.Product("Alpha"), b, a);
+        viewModel.UndoLastActionCommand.Execute(null);
+        Assert.True(viewModel.ProductIsAssignedToCategory(viewModel.Product("Alpha"), a));
+        Assert.True(viewModel.ProductIsAssignedToCategory(viewModel.Product("Alpha"), b));
     }
 
     [Fact]
