@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Media;
+using PluginBrowser.Models;
 using PluginBrowser.ViewModels;
 
 namespace PluginBrowser.Views;
@@ -9,11 +10,16 @@ namespace PluginBrowser.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Shared click handler for every row's Split button; it acts on the view model's selected
-    /// installation, not on the row whose button was pressed.
+    /// Shared click handler for every row's Split button; it selects the row whose button was
+    /// pressed and acts on that installation.
     /// </summary>
     private async void SplitInstallationButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
+        if ((sender as Control)?.DataContext is PluginInstallation installation)
+        {
+            InstallationList.SelectedItem = installation;
+        }
+
         if (DataContext is not MainWindowViewModel viewModel || !viewModel.HasSelectedInstallation)
         {
             return;

@@ -31,8 +31,7 @@ public partial class MainWindow
         SceneTree.ItemTemplate = new FuncTreeDataTemplate<SceneNodeViewModel>((_, _) => CreateSceneNodeTemplate(), node => node.Children);
         ProductList.ItemTemplate = new FuncDataTemplate<PluginProduct>((_, _) => BuildPluginRow());
         InstallationList.ItemTemplate = new FuncDataTemplate<PluginInstallation>((_, _) => BuildInstallationRowTemplate());
-        // A press anywhere in a row, its Split button included, selects that row first, since Split
-        // acts on the selected installation.
+        // A press anywhere in a row, its Split button included, selects that row.
         InstallationList.AddHandler(PointerPressedEvent, (_, e) =>
         {
             if ((e.Source as Visual)?.FindAncestorOfType<ListBoxItem>(includeSelf: true)?.DataContext is PluginInstallation installation)

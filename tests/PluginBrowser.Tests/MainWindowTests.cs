@@ -116,11 +116,12 @@ public sealed class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task The_Split_button_asks_first_then_makes_the_selected_installation_its_own_product()
+    public async Task The_Split_button_asks_first_then_makes_its_row_s_installation_its_own_product()
     {
         using var data = new TempDataFolder();
         var viewModel = await TestLibrary.ScanAsync(data, "Alpha.vst3/", "Alpha.clap");
         var window = Open(viewModel);
+        var alphaId = viewModel.Product("Alpha").Id;
         viewModel.SelectedPlugin = viewModel.Product("Alpha");
         Dispatcher.UIThread.RunJobs();
         var clapRow = Named<ListBox>(window, "InstallationList").GetVisualDescendants().OfType<ListBoxItem>()
@@ -131,9 +132,13 @@ public sealed class MainWindowTests
         Answer(window, "Cancel");
         Assert.Single(viewModel.Plugins);
 
-        Press(window, splitButton);
+        // As from the keyboard: the button is pressed with no pointer press selecting its row.
+        viewModel.SelectedInstallation = viewModel.SelectedPluginInstallations.Single(installation => installation.Format == Models.PluginFormat.Vst3);
+        Click(splitButton);
+        Dispatcher.UIThread.RunJobs();
         Answer(window, "Split");
         Assert.Equal(["VST3", "CLAP"], viewModel.Plugins.Select(product => product.FormatSummary).Order().Reverse());
+        Assert.Equal("CLAP", viewModel.Plugins.Single(product => product.Id != alphaId).FormatSummary);
     }
 
     [AvaloniaFact]
