@@ -124,10 +124,9 @@ public partial class MainWindowViewModel : ViewModelBase
             .Where(rule => rule.BlockKind == SceneRuleBlockKind.Exclude)
             .Select(rule => rule.TargetId)
             .ToHashSet();
-        // This filters Block-kind rules for Include kind, so it only yields ids when a rule's
-        // BlockKind can be both values; otherwise the set starts empty and is filled by predicate
-        // matches.
-        var includedProductIds = blockRules
+        // Explicit Include rules are gathered from every rule of the block; the set is then filled
+        // by predicate matches.
+        var includedProductIds = rules
             .Where(rule => rule.BlockKind == SceneRuleBlockKind.Include)
             .Select(rule => rule.TargetId)
             .ToHashSet();
