@@ -163,8 +163,9 @@ public partial class MainWindow : Window
             {
                 WindowWidth = Width,
                 WindowHeight = Height,
-                WindowX = Position.X,
-                WindowY = Position.Y,
+                // A minimized window's position may lie off screen, so none is saved for it.
+                WindowX = WindowState == WindowState.Minimized ? null : Position.X,
+                WindowY = WindowState == WindowState.Minimized ? null : Position.Y,
                 WindowState = WindowState == WindowState.Minimized ? WindowState.Normal : WindowState,
                 LeftPaneWidth = LeftPane.Bounds.Width,
                 ProductsPaneWidth = ProductsPane.Bounds.Width,
