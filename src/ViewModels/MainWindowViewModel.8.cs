@@ -476,13 +476,12 @@ namespace PluginBrowser.ViewModels
             var xrefOffset = Encoding.ASCII.GetByteCount(pdf.ToString());
             pdf.AppendLine("xref");
             pdf.AppendLine($"0 {objectCount + 1}");
-            // Each xref line must be exactly 20 bytes, so the trailing space before the line break
-            // is required. This also assumes AppendLine writes a single-byte newline; a CRLF
-            // newline makes each line 21 bytes.
-            pdf.AppendLine("0000000000 65535 f ");
+            // Each xref line must be exactly 20 bytes, so it ends in a space and a single "\n"
+            // whatever the platform's newline is.
+            pdf.Append("0000000000 65535 f \n");
             foreach (var offset in offsets.Skip(1))
             {
-                pdf.AppendLine($"{offset:0000000000} 00000 n ");
+                pdf.Append($"{offset:0000000000} 00000 n \n");
             }
 
             pdf.AppendLine("trailer");
