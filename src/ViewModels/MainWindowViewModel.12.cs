@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media;
@@ -29,9 +30,14 @@ public partial class MainWindowViewModel : ViewModelBase
         public Dictionary<string, List<string>> CustomLocationsByProfile { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     }
 
+    /// <summary>
+    /// Reading fills the dictionaries that ScanSettings creates, so they keep their ignore-case
+    /// comparer.
+    /// </summary>
     private static readonly JsonSerializerOptions ScanSettingsJsonOptions = new()
     {
-        WriteIndented = true
+        WriteIndented = true,
+        PreferredObjectCreationHandling = JsonObjectCreationHandling.Populate
     };
 
     /// <summary>
