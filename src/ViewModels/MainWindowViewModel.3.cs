@@ -748,7 +748,7 @@ public partial class MainWindowViewModel
         var selectedId = SelectedDeckNode.Id;
         var deckId = SelectedDeckNode.DeckId;
         _catalogStore.MoveDeckScene(selectedId, deckId, direction);
-        LoadDecksFromStore();
+        LoadDecksFromStore(deckId);
         SelectedDeckNode = FindDeckNodeById(selectedId);
         // The reversal is exact only when the move actually happened; at the top or bottom of a
         // deck the undo still moves the entry one step.
