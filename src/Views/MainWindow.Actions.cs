@@ -17,7 +17,7 @@ namespace PluginBrowser.Views;
 public partial class MainWindow
 {
     /// <summary>
-    /// Hands this window to the row templates built by XamlClosure_1, which wire its handlers.
+    /// Hands this window to the SuggestionRowTemplates builders, which wire its handlers.
     /// </summary>
     private sealed class TemplateServices(MainWindow window) : IServiceProvider
     {
@@ -39,7 +39,7 @@ public partial class MainWindow
                 InstallationList.SelectedItem = installation;
             }
         }, RoutingStrategies.Tunnel);
-        SuggestionList.ItemTemplate = new FuncDataTemplate<CategorySuggestionViewModel>((_, _) => (Control)XamlClosure_1.Build_9(services));
+        SuggestionList.ItemTemplate = new FuncDataTemplate<CategorySuggestionViewModel>((_, _) => (Control)SuggestionRowTemplates.BuildCategorySuggestionRow(services));
         BatchSuggestionList.ItemTemplate = new FuncDataTemplate<BatchCategorySuggestionViewModel>((_, _) =>
         {
             var selected = new CheckBox { [!CheckBox.IsCheckedProperty] = new Binding("IsSelected") };
@@ -51,7 +51,7 @@ public partial class MainWindow
                 {
                     selected,
                     new TextBlock { [!TextBlock.TextProperty] = new Binding("CategoryPath") { StringFormat = "-> {0}" }, FontWeight = Avalonia.Media.FontWeight.SemiBold },
-                    (Control)XamlClosure_1.Build_10(services)
+                    (Control)SuggestionRowTemplates.BuildReasonLine(services)
                 }
             };
         });

@@ -10,21 +10,21 @@ namespace PluginBrowser.Views
 {
     public partial class MainWindow : Window
     {
-        private partial class XamlClosure_1
+        private partial class SuggestionRowTemplates
         {
             /// <summary>
             /// The window that owns the templates' handlers, handed in through the service provider.
             /// </summary>
             private sealed record Context(MainWindow RootObject);
 
-            private static Context CreateContext(IServiceProvider e)
-                => new((MainWindow)e.GetService(typeof(MainWindow))!);
+            private static Context CreateContext(IServiceProvider services)
+                => new((MainWindow)services.GetService(typeof(MainWindow))!);
 
-            public static object Build_9(IServiceProvider e)
+            public static object BuildCategorySuggestionRow(IServiceProvider services)
             {
                 // The context is needed only to reach the root object that owns the Apply click
-                // handler; the other two layouts have no handlers and never create one.
-                var context = CreateContext(e);
+                // handler; the reason line has no handler and never creates one.
+                var context = CreateContext(services);
 
                 var rowGrid = new Grid();
                 var rowColumns = new ColumnDefinitions();
@@ -74,7 +74,7 @@ namespace PluginBrowser.Views
                 return rowGrid;
             }
 
-            public static object Build_10(IServiceProvider e)
+            public static object BuildReasonLine(IServiceProvider services)
             {
                 var reasonText = new TextBlock();
                 reasonText.Bind(TextBlock.TextProperty, new Binding("Reason"));
