@@ -365,13 +365,13 @@ public sealed class PluginCatalogStore
     {
         using var connection = Open();
         using var transaction = connection.BeginTransaction();
-        var id = ("$id", (object?)hostedProductId.ToString());
-        Execute(connection, "DELETE FROM product_categories WHERE product_id = $id", id);
-        Execute(connection, "DELETE FROM product_tags WHERE product_id = $id", id);
-        Execute(connection, "DELETE FROM presets WHERE product_id = $id", id);
-        Execute(connection, "DELETE FROM installations WHERE product_id = $id", id);
-        Execute(connection, "DELETE FROM scene_rules WHERE target_id = $id", id);
-        Execute(connection, "DELETE FROM products WHERE id = $id", id);
+        var idParam = ("$id", (object?)hostedProductId.ToString());
+        Execute(connection, "DELETE FROM product_categories WHERE product_id = $id", idParam);
+        Execute(connection, "DELETE FROM product_tags WHERE product_id = $id", idParam);
+        Execute(connection, "DELETE FROM presets WHERE product_id = $id", idParam);
+        Execute(connection, "DELETE FROM installations WHERE product_id = $id", idParam);
+        Execute(connection, "DELETE FROM scene_rules WHERE target_id = $id", idParam);
+        Execute(connection, "DELETE FROM products WHERE id = $id", idParam);
         transaction.Commit();
     }
 
@@ -517,7 +517,7 @@ public sealed class PluginCatalogStore
     {
         using var connection = Open();
         using var transaction = connection.BeginTransaction();
-        var doomed = new HashSet<Guid>();
+        var categoryIdsToDelete = new HashSet<Guid>();
         foreach (var categoryId in categoryIds)
         {
             using var command = Command(connection, """
@@ -531,15 +531,15 @@ public sealed class PluginCatalogStore
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {
-                doomed.Add(ReadGuid(reader, 0));
+                categoryIdsToDelete.Add(ReadGuid(reader, 0));
             }
         }
 
-        foreach (var categoryId in doomed)
+        foreach (var categoryId in categoryIdsToDelete)
         {
-            var id = ("$id", (object?)categoryId.ToString());
-            Execute(connection, "DELETE FROM product_categories WHERE category_id = $id", id);
-            Execute(connection, "DELETE FROM categories WHERE id = $id", id);
+            var idParam = ("$id", (object?)categoryId.ToString());
+            Execute(connection, "DELETE FROM product_categories WHERE category_id = $id", idParam);
+            Execute(connection, "DELETE FROM categories WHERE id = $id", idParam);
         }
 
         transaction.Commit();
@@ -665,10 +665,10 @@ public sealed class PluginCatalogStore
     public void AddSceneBlock(Guid blockId, Guid sceneId, Guid? parentBlockId, string name)
     {
         using var connection = Open();
-        var siblings = Convert.ToInt32(Scalar(connection,
+        var siblingCount = Convert.ToInt32(Scalar(connection,
             "SELECT COUNT(*) FROM scene_blocks WHERE scene_id = $scene AND parent_block_id IS $parent AND id <> $id",
             ("$scene", sceneId.ToString()), ("$parent", parentBlockId?.ToString()), ("$id", blockId.ToString())));
-        InsertSceneBlock(connection, blockId, sceneId, parentBlockId, (name ?? "").Trim(), siblings, SceneBlockMatchMode.All, true);
+        InsertSceneBlock(connection, blockId, sceneId, parentBlockId, (name ?? "").Trim(), siblingCount, SceneBlockMatchMode.All, true);
     }
 
     public void SaveSceneBlockName(Guid blockId, string name)

@@ -39,19 +39,19 @@ public partial class MainWindow
                 InstallationList.SelectedItem = installation;
             }
         }, RoutingStrategies.Tunnel);
-        SuggestionList.ItemTemplate = new FuncDataTemplate<CategorySuggestionViewModel>((_, _) => (Control)SuggestionRowTemplates.BuildCategorySuggestionRow(services));
+        SuggestionList.ItemTemplate = new FuncDataTemplate<CategorySuggestionViewModel>((_, _) => SuggestionRowTemplates.BuildCategorySuggestionRow(services));
         BatchSuggestionList.ItemTemplate = new FuncDataTemplate<BatchCategorySuggestionViewModel>((_, _) =>
         {
-            var selected = new CheckBox { [!CheckBox.IsCheckedProperty] = new Binding("IsSelected") };
-            selected.Content = new TextBlock { [!TextBlock.TextProperty] = new Binding("ProductName") };
+            var selectCheckBox = new CheckBox { [!CheckBox.IsCheckedProperty] = new Binding("IsSelected") };
+            selectCheckBox.Content = new TextBlock { [!TextBlock.TextProperty] = new Binding("ProductName") };
             return new StackPanel
             {
                 Margin = new Avalonia.Thickness(0, 0, 0, 6),
                 Children =
                 {
-                    selected,
+                    selectCheckBox,
                     new TextBlock { [!TextBlock.TextProperty] = new Binding("CategoryPath") { StringFormat = "-> {0}" }, FontWeight = Avalonia.Media.FontWeight.SemiBold },
-                    (Control)SuggestionRowTemplates.BuildReasonLine(services)
+                    SuggestionRowTemplates.BuildReasonLine(services)
                 }
             };
         });

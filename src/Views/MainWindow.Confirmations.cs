@@ -111,8 +111,8 @@ public partial class MainWindow : Window
         // the title-bar close button, counts as a cancel.
         var result = false;
         // Finds the button row by position: it must stay the second child of the Grid. If the
-        // children are reordered, the cast gives null, no click handlers are attached, neither
-        // button closes the dialog, and the method always returns false.
+        // children are reordered, the two buttons are not found, no click handlers are attached,
+        // neither button closes the dialog, and the method always returns false.
         var buttons = (dialog.Content as Grid)?.Children[1] as StackPanel;
         // The order of the buttons matters: index 0 is treated as Cancel and index 1 as the
         // confirming action.

@@ -20,7 +20,7 @@ namespace PluginBrowser.Views
             private static Context CreateContext(IServiceProvider services)
                 => new((MainWindow)services.GetService(typeof(MainWindow))!);
 
-            public static object BuildCategorySuggestionRow(IServiceProvider services)
+            public static Control BuildCategorySuggestionRow(IServiceProvider services)
             {
                 // The context is needed only to reach the root object that owns the Apply click
                 // handler; the reason line has no handler and never creates one.
@@ -54,12 +54,12 @@ namespace PluginBrowser.Views
                 confidenceText.FontWeight = FontWeight.SemiBold;
                 confidenceText.Opacity = 0.78;
 
-                var summaryText = new TextBlock();
-                suggestionPanel.Children.Add(summaryText);
-                summaryText.Bind(TextBlock.TextProperty, new Binding("Reason"));
-                summaryText.FontSize = 12;
-                summaryText.Opacity = 0.62;
-                summaryText.TextWrapping = TextWrapping.Wrap;
+                var reasonText = new TextBlock();
+                suggestionPanel.Children.Add(reasonText);
+                reasonText.Bind(TextBlock.TextProperty, new Binding("Reason"));
+                reasonText.FontSize = 12;
+                reasonText.Opacity = 0.62;
+                reasonText.TextWrapping = TextWrapping.Wrap;
 
                 var applyButton = new Button();
                 rowGrid.Children.Add(applyButton);
@@ -74,7 +74,7 @@ namespace PluginBrowser.Views
                 return rowGrid;
             }
 
-            public static object BuildReasonLine(IServiceProvider services)
+            public static Control BuildReasonLine(IServiceProvider services)
             {
                 var reasonText = new TextBlock();
                 reasonText.Bind(TextBlock.TextProperty, new Binding("Reason"));

@@ -283,8 +283,8 @@ public partial class MainWindow : Window
         }
 
         const Key undoKey = Key.Z;
-        const Key redoKeyA = Key.Y;
-        const Key redoKeyB = Key.Z;
+        const Key redoKey = Key.Y;
+        const Key shiftRedoKey = Key.Z;
 
         // The Shift check is needed because the undo key and one of the redo keys are both Z;
         // without it, Ctrl+Shift+Z would trigger undo.
@@ -299,7 +299,7 @@ public partial class MainWindow : Window
             return true;
         }
 
-        if (e.Key == redoKeyA || (e.Key == redoKeyB && e.KeyModifiers.HasFlag(KeyModifiers.Shift)))
+        if (e.Key == redoKey || (e.Key == shiftRedoKey && e.KeyModifiers.HasFlag(KeyModifiers.Shift)))
         {
             if (viewModel.RedoLastActionCommand.CanExecute(null))
             {
