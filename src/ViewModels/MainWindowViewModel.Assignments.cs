@@ -452,7 +452,7 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         FlushPendingPluginDetails();
         BatchCategorySuggestions.Clear();
-        // The default string comparer is used here, unlike the culture-insensitive ordering used
+        // The default string comparer is used here, unlike the case-insensitive ordering used
         // for hosted products. ToList takes a snapshot of each product's suggestions before any
         // are added to the batch list.
         foreach (var plugin in Plugins.OrderBy(product => product.DisplayName))
@@ -578,8 +578,8 @@ public partial class MainWindowViewModel : ViewModelBase
             .ToList();
         _catalogStore.DeleteCategories(restoredCategoryIds);
 
-        // The in-memory assignment sets are pruned by hand. Only the store delete is shown here;
-        // these sets are edited directly rather than taken from the reload.
+        // The in-memory assignment sets are pruned here too; LoadCatalogFromStore below then
+        // reloads them from the store.
         foreach (var categoryIds in _productCategoryIds.Values)
         {
             categoryIds.ExceptWith(restoredCategoryIds);
@@ -661,11 +661,11 @@ public partial class MainWindowViewModel : ViewModelBase
             .Where(deck => deck.IsExpanded)
             .Select(deck => deck.Id)
             .ToHashSet();
-        // A deck passed in, such as one just created, is shown expanded even though it was not
-        // expanded before.
-        if (forceExpandedDeckId is Guid createdDeckId)
+        // A deck passed in, such as the one a scene was just added to, is shown expanded even
+        // though it was not expanded before.
+        if (forceExpandedDeckId is Guid deckIdToExpand)
         {
-            expandedDeckIds.Add(createdDeckId);
+            expandedDeckIds.Add(deckIdToExpand);
         }
 
         var decks = _catalogStore.LoadDecks();

@@ -17,7 +17,7 @@ public partial class MainWindowViewModel : ViewModelBase
 {
     /// <summary>
     /// Per-profile scan locations, persisted as JSON. Profile keys match case-insensitively, so
-    /// "Default" and "default" address the same entry.
+    /// "Windows" and "windows" address the same entry.
     /// </summary>
     private sealed class ScanSettings
     {

@@ -264,8 +264,7 @@ public partial class MainWindowViewModel
             return;
         }
 
-        var hostedProductId = SelectedHostedProduct.Id;
-        NavigateToProductDetails(hostedProductId);
+        NavigateToProductDetails(SelectedHostedProduct.Id);
     }
 
     /// <summary>
@@ -708,9 +707,7 @@ public partial class MainWindowViewModel
         var removedNode = SelectedDeckNode;
         // Only scene references get an undo entry below; deleting a whole deck cannot be undone.
         _catalogStore.DeleteDeckNode(SelectedDeckNode);
-        Guid? selectedDeckId = null;
-        // A null id reloads the decks without keeping any deck expanded or selected.
-        LoadDecksFromStore(selectedDeckId);
+        LoadDecksFromStore();
         SelectedDeckNode = Decks.FirstOrDefault();
         RefreshFilteredPlugins();
         if (removedNode.Kind == DeckNodeKind.SceneReference && removedNode.SceneId is { } sceneId)

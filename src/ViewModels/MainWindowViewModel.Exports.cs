@@ -183,8 +183,8 @@ public partial class MainWindowViewModel : ViewModelBase
         if (workingPlugin is null)
             return;
 
-        // The plugin is looked up again by id because the refresh can rebuild the list; if it is
-        // now filtered out, the selection becomes null and the last working plugin is left
+        // The plugin is looked up again by id in the whole catalog, not in the filtered list; only
+        // a product that no longer exists leaves the selection null and the last working plugin
         // unchanged.
         SelectedPlugin = Plugins.FirstOrDefault(plugin => plugin.Id == workingPlugin.Id);
         if (SelectedPlugin is not null)
@@ -444,8 +444,8 @@ public partial class MainWindowViewModel : ViewModelBase
     private string GetReportTitle()
     {
         // The deck selection takes priority over the scene selection, which takes priority over
-        // the category selection. AppendReportStructure uses the same deck-first order, so the
-        // title and the structure section always agree.
+        // the category selection. AppendReportStructureMarkdown and AppendReportStructurePlainText
+        // use the same deck-first order, so the title and the structure section always agree.
         if (SelectedDeckNode is not null)
         {
             return SelectedDeckNode.Kind == DeckNodeKind.Deck
@@ -678,11 +678,11 @@ public partial class MainWindowViewModel : ViewModelBase
             ];
         }
 
-        var sceneGroups = SelectedSceneNode.Children
+        var blockGroups = SelectedSceneNode.Children
             .OrderBy(block => block.Name)
             .Select(BuildDawProjectGroup)
             .ToList();
 
-        return [new DawProjectGroup(SelectedSceneNode.Name, [], sceneGroups)];
+        return [new DawProjectGroup(SelectedSceneNode.Name, [], blockGroups)];
     }
 }

@@ -141,7 +141,7 @@ namespace PluginBrowser.ViewModels
             var timeSignatureId = ids.Next();
 
             var structure = new XElement("Structure");
-            var masterDestinationId = ids.Next();
+            var masterTrackId = ids.Next();
             var masterChannelId = ids.Next();
             foreach (var group in groups)
             {
@@ -153,7 +153,7 @@ namespace PluginBrowser.ViewModels
             structure.Add(new XElement("Track",
                 new XAttribute("contentType", "audio notes"),
                 new XAttribute("loaded", "true"),
-                new XAttribute("id", masterDestinationId),
+                new XAttribute("id", masterTrackId),
                 new XAttribute("name", "Master"),
                 new XAttribute("comment", ""),
                 new XElement("Channel",
@@ -164,7 +164,7 @@ namespace PluginBrowser.ViewModels
                     CreateDawProjectBoolParameter("Mute", false, ids),
                     CreateDawProjectPanParameter(ids),
                     CreateDawProjectVolumeParameter(ids))));
-            lanes.Add(new DawProjectTrackLane(masterDestinationId));
+            lanes.Add(new DawProjectTrackLane(masterTrackId));
 
             return new XDocument(
                 new XDeclaration("1.0", "UTF-8", "yes"),
@@ -350,7 +350,7 @@ namespace PluginBrowser.ViewModels
 
             if (!string.IsNullOrWhiteSpace(product.Description))
             {
-                comment.Add(product.Description!);
+                comment.Add(product.Description);
             }
 
             if (!string.IsNullOrWhiteSpace(product.UseCase))
@@ -360,7 +360,7 @@ namespace PluginBrowser.ViewModels
 
             if (!string.IsNullOrWhiteSpace(product.ProductUrl))
             {
-                comment.Add(product.ProductUrl!);
+                comment.Add(product.ProductUrl);
             }
 
             // Parts are joined with " | "; only the fixed prefix is always present.
@@ -556,7 +556,7 @@ namespace PluginBrowser.ViewModels
             var builder = new StringBuilder(value.Length);
             foreach (var character in value)
             {
-                // Anything outside printable ASCII, including tabs and non-Latin letters, becomes
+                // Anything outside printable ASCII, including tabs and non-ASCII letters, becomes
                 // '?'. The standard Helvetica font has no reliable encoding for other characters,
                 // and the byte-offset math needs single-byte text.
                 builder.Append(character is >= ' ' and <= '~' ? character : '?');

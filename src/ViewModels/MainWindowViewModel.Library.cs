@@ -63,7 +63,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public string SelectedPluginName => SelectedPlugin?.DisplayName ?? "Select a plugin";
     public string SelectedPluginFormat => SelectedPlugin?.FormatSummary ?? "-";
-    public string SelectedPluginPath => SelectedPlugin is null ? "-" : $"{SelectedPlugin.Installations.Count} installation(s)";
+    public string SelectedPluginInstallationCountText => SelectedPlugin is null ? "-" : $"{SelectedPlugin.Installations.Count} installation(s)";
 
     public string SelectedPluginCategoryText
     {
@@ -220,7 +220,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public string ProductImagesDirectory { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "SceneDeck",
+        ProductStorageName,
         "ProductImages");
 
     /// <summary>
@@ -450,8 +450,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public void ExportReportMarkdown(string filePath)
     {
         FlushPendingPluginDetails();
-        var markdown = BuildMarkdownReport();
-        WriteTextFile(filePath, markdown);
+        WriteTextFile(filePath, BuildMarkdownReport());
         StatusText = $"Exported Markdown report with {FilteredPlugins.Count} product(s).";
     }
 

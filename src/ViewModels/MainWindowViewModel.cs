@@ -35,7 +35,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SelectedPluginName))]
     [NotifyPropertyChangedFor(nameof(SelectedPluginFormat))]
-    [NotifyPropertyChangedFor(nameof(SelectedPluginPath))]
+    [NotifyPropertyChangedFor(nameof(SelectedPluginInstallationCountText))]
     [NotifyPropertyChangedFor(nameof(SelectedPluginCategoryText))]
     [NotifyPropertyChangedFor(nameof(CanAssignSelectedPluginToCategory))]
     [NotifyPropertyChangedFor(nameof(CanSaveSelectedPluginMetadata))]
@@ -170,8 +170,8 @@ public partial class MainWindowViewModel : ViewModelBase
     public bool ShowHostedProductManager => ShowProductInspector && SelectedPlugin is not null && !SelectedPlugin.IsHostedContent;
     public bool IsSelectedPluginHostedContent => SelectedPlugin?.IsHostedContent == true;
     /// <summary>
-    /// The host id must also resolve to a product in the current Plugins list. A host that is
-    /// filtered out or missing disables the command.
+    /// The host id must also resolve to a product in Plugins, the whole catalog. A host that is
+    /// missing from it disables the command.
     /// </summary>
     public bool CanShowSelectedPluginHost => SelectedPlugin?.HostProductId is Guid hostProductId &&
         Plugins.Any(product => product.Id == hostProductId);
