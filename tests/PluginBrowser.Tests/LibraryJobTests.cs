@@ -6,7 +6,8 @@ using PluginBrowser.ViewModels;
 namespace PluginBrowser.Tests;
 
 /// <summary>
-/// Jobs 2 to 11 of the library, through MainWindowViewModel as the window drives it.
+/// The library's jobs (scanning, browsing, details, categories, suggestions, tags, hosted content,
+/// merging and splitting, images), through MainWindowViewModel as the window drives it.
 /// </summary>
 public sealed class LibraryJobTests
 {

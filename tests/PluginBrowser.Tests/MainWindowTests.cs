@@ -29,8 +29,8 @@ public sealed class MainWindowTests
 
         Assert.True(File.Exists(data.Combine("SceneDeck", "LayoutSettings.json")));
         var reopened = Open(new MainWindowViewModel());
-        var viewModelAgain = (MainWindowViewModel)reopened.DataContext!;
-        Assert.Equal("Typed before closing", viewModelAgain.Product("Alpha").Description);
+        var reopenedViewModel = (MainWindowViewModel)reopened.DataContext!;
+        Assert.Equal("Typed before closing", reopenedViewModel.Product("Alpha").Description);
         Assert.Equal(["All", "Inbox / Unsorted"], Named<TreeView>(reopened, "CategoryTree").Items.Cast<object>().Select(item => item.ToString()));
         Assert.Equal(2, Named<ListBox>(reopened, "ProductList").ItemCount);
         Assert.Contains(reopened.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == "Alpha");

@@ -29,10 +29,10 @@ public sealed class PluginCatalogStoreTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
-    private static PluginInstallation Install(string name, string path, PluginFormat format = PluginFormat.Vst3) =>
+    private static PluginInstallation Installation(string name, string path, PluginFormat format = PluginFormat.Vst3) =>
         new() { Name = name, Vendor = "FF", FilePath = path, Format = format };
 
-    private static Guid G() => Guid.NewGuid();
+    private static Guid NewId() => Guid.NewGuid();
 
     private PluginProduct Product(Guid id) => _store.LoadProducts().Single(p => p.Id == id);
 
@@ -41,14 +41,14 @@ public sealed class PluginCatalogStoreTests : IDisposable
     [Fact]
     public void Scan_matches_by_path_groups_by_normalized_name_and_marks_missing()
     {
-        _store.UpsertScanResults([Install("Pro-Q 3", "/a/q.vst3"), Install("pro q3", "/a/q.clap", PluginFormat.Clap), Install("Saturn 2", "/a/s.vst3")]);
+        _store.UpsertScanResults([Installation("Pro-Q 3", "/a/q.vst3"), Installation("pro q3", "/a/q.clap", PluginFormat.Clap), Installation("Saturn 2", "/a/s.vst3")]);
         var proQ = Product("Pro-Q 3");
         Assert.Equal(2, _store.LoadProducts().Count);
         Assert.Equal([PluginFormat.Vst3, PluginFormat.Clap], proQ.Installations.Select(i => i.Format));
 
-        var rescan = Install("Pro-Q 3", "/a/q.vst3");
+        var rescan = Installation("Pro-Q 3", "/a/q.vst3");
         rescan.Version = "3.2";
-        _store.UpsertScanResults([rescan, Install("ProQ 3", "/b/q.component", PluginFormat.AudioUnit)]);
+        _store.UpsertScanResults([rescan, Installation("ProQ 3", "/b/q.component", PluginFormat.AudioUnit)]);
         Assert.Equal(2, _store.LoadProducts().Count);
         proQ = Product(proQ.Id);
         Assert.Equal(3, proQ.Installations.Count);
@@ -63,19 +63,19 @@ public sealed class PluginCatalogStoreTests : IDisposable
     [Fact]
     public void Merge_moves_everything_to_the_target_and_split_undoes_it()
     {
-        _store.UpsertScanResults([Install("Alpha", "/p/alpha.vst3"), Install("Beta", "/p/beta.vst3")]);
+        _store.UpsertScanResults([Installation("Alpha", "/p/alpha.vst3"), Installation("Beta", "/p/beta.vst3")]);
         var alpha = Product("Alpha");
         var beta = Product("Beta");
         (alpha.Description, alpha.Alias, beta.Description) = ("ignored", "A", "kept");
         _store.SavePluginMetadata(alpha);
         _store.SavePluginMetadata(beta);
-        var category = G();
+        var category = NewId();
         _store.AddCategory(category, null, "Fx");
         _store.SaveCategoryAssignment(alpha.Id, category);
         _store.AddTagToProduct(alpha.Id, "warm");
         _store.AddTagToProduct(beta.Id, "Warm");
         var hosted = _store.AddHostedProduct(alpha.Id, " Expansion ", "Vendor");
-        var block = G();
+        var block = NewId();
         _store.AddSceneRule(block, SceneRuleKind.IncludeProduct, alpha.Id);
 
         _store.MergeProducts(alpha.Id, beta.Id);
@@ -89,7 +89,7 @@ public sealed class PluginCatalogStoreTests : IDisposable
         Assert.Equal(beta.Id, _store.LoadSceneRules(block).Single().TargetId);
 
         var installation = merged.Installations.Single(i => i.Name == "Alpha");
-        Assert.Null(_store.SplitInstallationToNewProduct(G(), installation.Id));
+        Assert.Null(_store.SplitInstallationToNewProduct(NewId(), installation.Id));
         var split = _store.SplitInstallationToNewProduct(beta.Id, installation.Id);
         Assert.Equal("Alpha", Product(split!.Value).Name);
         Assert.Null(_store.SplitInstallationToNewProduct(beta.Id, Product(beta.Id).Installations.Single().Id));
@@ -101,14 +101,14 @@ public sealed class PluginCatalogStoreTests : IDisposable
     [Fact]
     public void Categories_load_as_a_sorted_tree_and_delete_with_their_assignments()
     {
-        Guid effects = G(), reverb = G(), synths = G(), block = G();
+        Guid effects = NewId(), reverb = NewId(), synths = NewId(), block = NewId();
         _store.AddCategory(synths, null, "synths");
         _store.AddCategory(effects, null, "Effects");
         _store.AddCategory(reverb, effects, "Reverb");
-        _store.AddCategory(G(), effects, "delay");
-        var product = _store.AddHostedProduct(G(), "P", "");
-        _store.SaveCategoryAssignment(product, reverb);
-        _store.SaveCategoryAssignment(product, reverb);
+        _store.AddCategory(NewId(), effects, "delay");
+        var productId = _store.AddHostedProduct(NewId(), "P", "");
+        _store.SaveCategoryAssignment(productId, reverb);
+        _store.SaveCategoryAssignment(productId, reverb);
         _store.AddSceneRule(block, SceneRuleKind.IncludeCategory, reverb);
 
         var roots = _store.LoadCategories();
@@ -118,40 +118,40 @@ public sealed class PluginCatalogStoreTests : IDisposable
 
         _store.DeleteCategories([effects, reverb]);
         Assert.Equal(["synths"], _store.LoadCategories().Select(c => c.Name));
-        Assert.False(_store.LoadCategoryAssignments().ContainsKey(product));
+        Assert.False(_store.LoadCategoryAssignments().ContainsKey(productId));
         Assert.Equal(["Category: (missing)"], _store.LoadSceneRules(block).Select(rule => rule.DisplayText));
     }
 
     [Fact]
     public void Tags_are_reused_case_insensitively_and_rules_name_their_targets()
     {
-        _store.UpsertScanResults([Install("Pro-Q 3", "/x/q.vst3")]);
-        var product = Product("Pro-Q 3").Id;
-        var tag = _store.AddTagToProduct(product, "  warm ");
-        Assert.Equal(tag, _store.AddTagToProduct(product, "WARM"));
+        _store.UpsertScanResults([Installation("Pro-Q 3", "/x/q.vst3")]);
+        var productId = Product("Pro-Q 3").Id;
+        var tag = _store.AddTagToProduct(productId, "  warm ");
+        Assert.Equal(tag, _store.AddTagToProduct(productId, "WARM"));
         Assert.Equal([new TagInfo(tag.Id, "warm")], _store.LoadTags());
 
-        var block = G();
+        var block = NewId();
         _store.AddSceneRule(block, SceneRuleKind.IncludeTag, tag.Id);
-        _store.AddSceneRule(block, SceneRuleKind.IncludeProduct, product);
-        _store.AddSceneRule(block, SceneRuleKind.ExcludeProduct, product);
-        _store.AddSceneProductPresetRule(block, product, " Vocal ");
-        var missing = _store.AddSceneRule(block, SceneRuleKind.IncludeCategory, G());
+        _store.AddSceneRule(block, SceneRuleKind.IncludeProduct, productId);
+        _store.AddSceneRule(block, SceneRuleKind.ExcludeProduct, productId);
+        _store.AddSceneProductPresetRule(block, productId, " Vocal ");
+        var missing = _store.AddSceneRule(block, SceneRuleKind.IncludeCategory, NewId());
         Assert.Equal(
             ["Tag: warm", "Product: Pro-Q 3", "Exclude: Pro-Q 3", "Product: Pro-Q 3 (preset: Vocal)", "Category: (missing)"],
             _store.LoadSceneRules(block).Select(r => r.DisplayText));
-        Assert.Equal("Vocal", _store.LoadProductPresets(product).Single().Name);
+        Assert.Equal("Vocal", _store.LoadProductPresets(productId).Single().Name);
 
         _store.DeleteSceneRule(missing);
-        _store.RemoveTagFromProduct(product, tag.Id);
+        _store.RemoveTagFromProduct(productId, tag.Id);
         Assert.Equal(4, _store.LoadSceneRules(block).Count);
-        Assert.Empty(_store.LoadProductTags(product));
+        Assert.Empty(_store.LoadProductTags(productId));
     }
 
     [Fact]
     public void Deck_scenes_move_within_the_deck_and_deleting_a_scene_cascades_to_its_blocks()
     {
-        Guid deck = G(), a = G(), b = G(), outer = G(), inner = G();
+        Guid deck = NewId(), a = NewId(), b = NewId(), outer = NewId(), inner = NewId();
         _store.AddScene(a, "A");
         _store.AddScene(b, "B");
         _store.AddDeck(deck, "Live");
@@ -168,7 +168,7 @@ public sealed class PluginCatalogStoreTests : IDisposable
         _store.AddSceneBlock(outer, a, null, "Outer");
         _store.AddSceneBlock(inner, a, outer, "Inner");
         _store.SaveSceneBlockMatchMode(inner, SceneBlockMatchMode.Or);
-        _store.AddSceneRule(inner, SceneRuleKind.IncludeTag, G());
+        _store.AddSceneRule(inner, SceneRuleKind.IncludeTag, NewId());
         Assert.Equal(SceneBlockMatchMode.Or, _store.LoadSceneBlocks().Single(s => s.Id == inner).MatchMode);
 
         _store.DeleteSceneNode(new SceneNodeViewModel(a, SceneNodeKind.Scene, "", a));
@@ -185,8 +185,8 @@ public sealed class PluginCatalogStoreTests : IDisposable
     [Fact]
     public void Backup_import_restores_the_library_and_matches_existing_products_by_name()
     {
-        Guid room = G(), proQ = G(), effects = G(), reverb = G(), tag = G();
-        Guid scene = G(), block = G(), child = G(), deck = G(), deckScene = G();
+        Guid room = NewId(), proQ = NewId(), effects = NewId(), reverb = NewId(), tag = NewId();
+        Guid scene = NewId(), block = NewId(), child = NewId(), deck = NewId(), deckScene = NewId();
         object[] none = [];
         // Same shape as MainWindowViewModel.ExportLibrary writes.
         object Item(Guid id, string name, object[] categories, object[] tags, object[] installations) => new
@@ -195,9 +195,9 @@ public sealed class PluginCatalogStoreTests : IDisposable
             Description = "from backup", UseCase = "", ProductUrl = "", ImagePath = "", HostProductId = (Guid?)null,
             HostProductName = (string?)null, IsFavorite = true, IsHidden = false, categories, tags, installations
         };
-        object Rule(string kind, Guid target) => new { Id = G(), Kind = kind, TargetId = target };
+        object Rule(string kind, Guid target) => new { Id = NewId(), Kind = kind, TargetId = target };
         var now = DateTime.UtcNow;
-        var installation = new { Id = G(), Name = "Room", Vendor = "V", Version = "2", Format = "Clap", FilePath = "/b/room.clap", DateDiscovered = now, LastSeen = now, IsMissing = false };
+        var installation = new { Id = NewId(), Name = "Room", Vendor = "V", Version = "2", Format = "Clap", FilePath = "/b/room.clap", DateDiscovered = now, LastSeen = now, IsMissing = false };
         var nested = new { Id = child, Name = "Nested", MatchMode = "All", rules = none, children = none };
         var payload = new
         {
@@ -205,7 +205,7 @@ public sealed class PluginCatalogStoreTests : IDisposable
             Products = new[]
             {
                 Item(room, "Room", [new { Id = reverb, Name = "Reverb", DisplayPath = "Effects / Reverb" }], [new { Id = tag, Name = "Lush" }], [installation]),
-                Item(proQ, "Pro-Q 3", [], [new { Id = G(), Name = "lush" }], [])
+                Item(proQ, "Pro-Q 3", [], [new { Id = NewId(), Name = "lush" }], [])
             },
             Categories = new[] { new { Id = effects, Name = "Effects", DisplayPath = "Effects", children = new[] { new { Id = reverb, Name = "Reverb", DisplayPath = "Effects / Reverb", children = none } } } },
             Scenes = new[]
@@ -220,7 +220,7 @@ public sealed class PluginCatalogStoreTests : IDisposable
         };
         var file = Path.Combine(_folder, "backup.json");
         File.WriteAllText(file, JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = true }));
-        _store.UpsertScanResults([Install("Pro Q3", "/a/q.vst3")]);
+        _store.UpsertScanResults([Installation("Pro Q3", "/a/q.vst3")]);
         var existing = Product("Pro Q3").Id;
 
         var expected = new LibraryImportPreview(2, 1, 1, 1, 2, 1, 1, 1);

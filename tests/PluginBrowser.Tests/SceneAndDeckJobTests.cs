@@ -7,10 +7,10 @@ using PluginBrowser.ViewModels;
 
 namespace PluginBrowser.Tests;
 
-// JOBS.md 12-19 (scenes, decks, undo, navigation, export/import, reports, reset) through MainWindowViewModel.
+// Scenes, decks, undo, navigation, export and import, reports and reset, through MainWindowViewModel.
 public sealed class SceneAndDeckJobTests
 {
-    private static readonly string[] Five = ["Alpha.vst3", "Beta.clap", "Gamma.lv2", "Big Reverb.vst3", "Delta.clap"];
+    private static readonly string[] FivePlugins = ["Alpha.vst3", "Beta.clap", "Gamma.lv2", "Big Reverb.vst3", "Delta.clap"];
 
     // Creates the plug-in files under the data folder and scans them with the Linux profile.
     private static async Task<MainWindowViewModel> OpenLibraryAsync(TempDataFolder data, params string[] plugins)
@@ -32,8 +32,8 @@ public sealed class SceneAndDeckJobTests
         return vm;
     }
 
-    private static PluginProduct P(MainWindowViewModel vm, string name) => vm.Plugins.Single(p => p.Name == name);
-    private static CategoryNodeViewModel Cat(MainWindowViewModel vm, string path) => vm.CategoryOptions.Single(c => c.DisplayPath == path);
+    private static PluginProduct Product(MainWindowViewModel vm, string name) => vm.Plugins.Single(p => p.Name == name);
+    private static CategoryNodeViewModel Category(MainWindowViewModel vm, string path) => vm.CategoryOptions.Single(c => c.DisplayPath == path);
 
     private static IEnumerable<SceneNodeViewModel> Flat(IEnumerable<SceneNodeViewModel> nodes) => nodes.SelectMany(n => Flat(n.Children).Prepend(n));
     private static SceneNodeViewModel Node(MainWindowViewModel vm, string name) => Flat(vm.Scenes).Single(n => n.Name == name);
@@ -47,7 +47,7 @@ public sealed class SceneAndDeckJobTests
     {
         foreach (var product in products)
         {
-            (vm.SelectedPlugin, vm.NewTagName) = (P(vm, product), tag);
+            (vm.SelectedPlugin, vm.NewTagName) = (Product(vm, product), tag);
             vm.AddTagToSelectedPluginCommand.Execute(null);
         }
 
@@ -61,7 +61,7 @@ public sealed class SceneAndDeckJobTests
         vm.AddSceneBlock(vm.Scenes.Single(s => s.Name == scene), block);
         if (products.Length > 1) vm.SelectedSceneBlockMatchMode = SceneBlockMatchMode.Or;
         var node = vm.SelectedSceneNode!;
-        foreach (var product in products) vm.AddProductRuleToSceneBlock(P(vm, product), node);
+        foreach (var product in products) vm.AddProductRuleToSceneBlock(Product(vm, product), node);
         return node;
     }
 
@@ -92,16 +92,16 @@ public sealed class SceneAndDeckJobTests
             }))
             .Concat(vm.Decks.ToList().Select(d => $"deck {d.Name} '{d.Description}' [{string.Join(",", d.Children)}]")));
 
-    // job 12: scenes
+    // Scenes
 
     [Fact]
     public async Task Scene_job_builds_a_block_from_every_rule_kind_and_lists_what_the_selection_matches()
     {
         using var data = new TempDataFolder();
-        var vm = await OpenLibraryAsync(data, Five);
+        var vm = await OpenLibraryAsync(data, FivePlugins);
         vm.AddRootCategory("Fx");
-        vm.AssignPluginToCategory(P(vm, "Alpha"), Cat(vm, "Fx"));
-        vm.AssignPluginToCategory(P(vm, "Beta"), Cat(vm, "Fx"));
+        vm.AssignPluginToCategory(Product(vm, "Alpha"), Category(vm, "Fx"));
+        vm.AssignPluginToCategory(Product(vm, "Beta"), Category(vm, "Fx"));
         var warm = Tag(vm, "warm", "Gamma");
 
         vm.NewSceneItemName = "Live";
@@ -115,13 +115,13 @@ public sealed class SceneAndDeckJobTests
         var block = vm.SelectedSceneNode!;
         Assert.Equal(("Live Set", "Pads", SceneBlockMatchMode.Or), (vm.Scenes.Single().Name, vm.Scenes.Single().Children.Single().Name, block.MatchMode));
 
-        vm.AddCategoryRuleToSceneBlock(Cat(vm, "Fx"), block);
+        vm.AddCategoryRuleToSceneBlock(Category(vm, "Fx"), block);
         Assert.Equal(["Alpha", "Beta"], Listed(vm));
         vm.AddTagRuleToSelectedSceneBlock(warm);
-        vm.SelectedPlugin = P(vm, "Beta");
+        vm.SelectedPlugin = Product(vm, "Beta");
         vm.ExcludeSelectedProductFromSceneBlockCommand.Execute(null);
-        vm.AddProductRuleToSceneBlock(P(vm, "Big Reverb"), block);
-        vm.AddProductPresetRuleToSelectedSceneBlock(P(vm, "Delta"), "Pad");
+        vm.AddProductRuleToSceneBlock(Product(vm, "Big Reverb"), block);
+        vm.AddProductPresetRuleToSelectedSceneBlock(Product(vm, "Delta"), "Pad");
         Assert.Equal(["Category: Fx", "Tag: warm", "Exclude: Beta", "Product: Big Reverb", "Product: Delta (preset: Pad)"],
             vm.SelectedSceneRules.Select(r => r.DisplayText));
         Assert.Equal(["Alpha", "Big Reverb", "Delta", "Gamma"], Listed(vm));
@@ -146,20 +146,20 @@ public sealed class SceneAndDeckJobTests
     public async Task Block_in_All_mode_needs_every_rule_in_Or_mode_any_and_exclusions_win_in_both()
     {
         using var data = new TempDataFolder();
-        var vm = await OpenLibraryAsync(data, Five);
+        var vm = await OpenLibraryAsync(data, FivePlugins);
         vm.AddRootCategory("Fx");
-        vm.AddChildCategory(Cat(vm, "Fx"), "Reverb");
-        vm.AssignPluginToCategory(P(vm, "Alpha"), Cat(vm, "Fx"));
-        vm.AssignPluginToCategory(P(vm, "Big Reverb"), Cat(vm, "Fx / Reverb"));
+        vm.AddChildCategory(Category(vm, "Fx"), "Reverb");
+        vm.AssignPluginToCategory(Product(vm, "Alpha"), Category(vm, "Fx"));
+        vm.AssignPluginToCategory(Product(vm, "Big Reverb"), Category(vm, "Fx / Reverb"));
         var warm = Tag(vm, "warm", "Alpha", "Gamma");
         var block = AddBlock(vm, "Scene", "Block");
-        vm.AddCategoryRuleToSceneBlock(Cat(vm, "Fx"), block);
+        vm.AddCategoryRuleToSceneBlock(Category(vm, "Fx"), block);
         vm.AddTagRuleToSelectedSceneBlock(warm);
 
         Assert.Equal(["Alpha"], Listed(vm));
         vm.SelectedSceneBlockMatchMode = SceneBlockMatchMode.Or;
         Assert.Equal(["Alpha", "Big Reverb", "Gamma"], Listed(vm)); // a category rule reaches child categories
-        vm.ExcludeProductFromSelectedSceneBlock(P(vm, "Alpha"));
+        vm.ExcludeProductFromSelectedSceneBlock(Product(vm, "Alpha"));
         Assert.Equal(["Big Reverb", "Gamma"], Listed(vm));
         vm.SelectedSceneBlockMatchMode = SceneBlockMatchMode.All;
         Assert.Empty(vm.FilteredPlugins);
@@ -169,11 +169,11 @@ public sealed class SceneAndDeckJobTests
     public async Task Scene_lists_the_union_of_its_blocks_and_sub_blocks_and_nothing_without_selecting_rules()
     {
         using var data = new TempDataFolder();
-        var vm = await OpenLibraryAsync(data, Five);
+        var vm = await OpenLibraryAsync(data, FivePlugins);
         var first = AddBlock(vm, "Scene", "A", "Alpha");
         AddBlock(vm, "Scene", "B", "Gamma");
         AddBlock(vm, "Scene", "C");
-        vm.ExcludeProductFromSelectedSceneBlock(P(vm, "Beta"));
+        vm.ExcludeProductFromSelectedSceneBlock(Product(vm, "Beta"));
         Assert.Empty(vm.FilteredPlugins);
         vm.SelectedSceneNode = Node(vm, "Scene");
         Assert.Equal(["Alpha", "Gamma"], Listed(vm));
@@ -181,7 +181,7 @@ public sealed class SceneAndDeckJobTests
         Assert.Empty(vm.FilteredPlugins);
 
         // The window cannot nest blocks; a backup can, so a sub-block arrives by import.
-        var subBlock = new { Id = Guid.NewGuid(), Name = "Sub", rules = new[] { new { Id = Guid.NewGuid(), Kind = "IncludeProduct", TargetId = P(vm, "Delta").Id } } };
+        var subBlock = new { Id = Guid.NewGuid(), Name = "Sub", rules = new[] { new { Id = Guid.NewGuid(), Kind = "IncludeProduct", TargetId = Product(vm, "Delta").Id } } };
         var backup = data.Combine("sub.json");
         File.WriteAllText(backup, JsonSerializer.Serialize(new { Scenes = new[] { new { Id = first.SceneId, Name = "Scene", children = new[] { new { first.Id, Name = "A", children = new[] { subBlock } } } } } }));
         vm.ImportLibraryBackup(backup);
@@ -191,13 +191,13 @@ public sealed class SceneAndDeckJobTests
         Assert.Equal(["Delta"], Listed(vm));
     }
 
-    // job 13: decks
+    // Decks
 
     [Fact]
     public async Task Deck_job_collects_renames_and_reorders_scenes_and_lists_their_products()
     {
         using var data = new TempDataFolder();
-        var vm = await OpenLibraryAsync(data, Five);
+        var vm = await OpenLibraryAsync(data, FivePlugins);
         AddBlock(vm, "One", "B1", "Alpha");
         AddBlock(vm, "Two", "B2", "Gamma");
         AddBlock(vm, "Three", "B3", "Delta");
@@ -229,7 +229,7 @@ public sealed class SceneAndDeckJobTests
         Assert.Equal(["Alpha", "Delta", "Gamma"], Listed(vm));
     }
 
-    // job 14: undo, redo, delete
+    // Undo, redo, delete
 
     [Fact]
     public async Task Undo_and_redo_replay_the_last_action_name_it_and_a_new_action_drops_redo()
@@ -238,13 +238,13 @@ public sealed class SceneAndDeckJobTests
         var vm = await OpenLibraryAsync(data);
         Assert.Equal(("Undo", false), (vm.UndoLastActionText, vm.CanUndoLastAction));
         vm.AddRootCategory("Synths");
-        var id = Cat(vm, "Synths").Id;
+        var id = Category(vm, "Synths").Id;
         Assert.Equal("Undo Add category Synths", vm.UndoLastActionText);
         vm.UndoLastActionCommand.Execute(null);
         Assert.Empty(vm.CategoryOptions);
         Assert.Equal("Redo Add category Synths", vm.RedoLastActionText);
         vm.RedoLastActionCommand.Execute(null);
-        Assert.Equal(id, Cat(vm, "Synths").Id);
+        Assert.Equal(id, Category(vm, "Synths").Id);
         Assert.False(vm.CanRedoLastAction);
 
         vm.UndoLastActionCommand.Execute(null);
@@ -259,12 +259,12 @@ public sealed class SceneAndDeckJobTests
     public async Task Delete_removes_the_item_its_prompt_names_and_promises_undo_only_where_undo_restores_it()
     {
         using var data = new TempDataFolder();
-        var vm = await OpenLibraryAsync(data, Five);
+        var vm = await OpenLibraryAsync(data, FivePlugins);
         vm.AddRootCategory("Fx");
-        vm.AssignPluginToCategory(P(vm, "Beta"), Cat(vm, "Fx"));
+        vm.AssignPluginToCategory(Product(vm, "Beta"), Category(vm, "Fx"));
         Tag(vm, "warm", "Alpha");
         AddBlock(vm, "Scene", "Block", "Alpha");
-        vm.AddProductPresetRuleToSelectedSceneBlock(P(vm, "Delta"), "Pad");
+        vm.AddProductPresetRuleToSelectedSceneBlock(Product(vm, "Delta"), "Pad");
         vm.AddDeck("Gig");
         vm.AddSceneToDeck(Node(vm, "Scene"), Deck(vm, "Gig"));
 
@@ -299,28 +299,28 @@ public sealed class SceneAndDeckJobTests
         Delete("scene block \"Block\"", false, () => Flat(vm.Scenes).Any(n => n.Name == "Block"));
         vm.SelectedSceneNode = Node(vm, "Scene");
         Delete("scene \"Scene\"", false, () => vm.Scenes.Any());
-        vm.SelectedCategory = Cat(vm, "Fx");
+        vm.SelectedCategory = Category(vm, "Fx");
         Delete("category \"Fx\"", true, () => vm.CategoryOptions.Any(c => c.Name == "Fx"));
-        vm.SelectedPlugin = P(vm, "Beta");
-        Delete("category assignment \"Fx\"", true, () => vm.ProductIsAssignedToCategory(P(vm, "Beta"), Cat(vm, "Fx")));
-        vm.SelectedPlugin = P(vm, "Alpha");
+        vm.SelectedPlugin = Product(vm, "Beta");
+        Delete("category assignment \"Fx\"", true, () => vm.ProductIsAssignedToCategory(Product(vm, "Beta"), Category(vm, "Fx")));
+        vm.SelectedPlugin = Product(vm, "Alpha");
         Delete("tag \"warm\"", true, () => vm.SelectedPluginTags.Any(t => t.Name == "warm"));
     }
 
-    // job 15: back and forward
+    // Back and forward
 
     [Fact]
     public async Task Back_and_forward_walk_category_scene_and_deck_and_a_new_choice_drops_forward_history()
     {
         using var data = new TempDataFolder();
-        var vm = await OpenLibraryAsync(data, Five);
+        var vm = await OpenLibraryAsync(data, FivePlugins);
         vm.AddRootCategory("Fx");
-        vm.AssignPluginToCategory(P(vm, "Beta"), Cat(vm, "Fx"));
+        vm.AssignPluginToCategory(Product(vm, "Beta"), Category(vm, "Fx"));
         AddBlock(vm, "Scene", "Block", "Alpha");
         vm.AddDeck("Gig");
         vm.AddSceneToDeck(Node(vm, "Scene"), Deck(vm, "Gig"));
 
-        vm.SelectedCategory = Cat(vm, "Fx");
+        vm.SelectedCategory = Category(vm, "Fx");
         vm.SelectedSceneNode = Node(vm, "Scene");
         vm.SelectedDeckNode = Deck(vm, "Gig");
         vm.NavigateBackCommand.Execute(null);
@@ -345,13 +345,13 @@ public sealed class SceneAndDeckJobTests
         Assert.True(vm.SelectedCategory?.IsAllProducts);
     }
 
-    // job 16: export and import
+    // Export and import
 
     [Fact]
     public async Task Export_current_results_writes_only_the_listed_products()
     {
         using var data = new TempDataFolder();
-        var vm = await OpenLibraryAsync(data, Five);
+        var vm = await OpenLibraryAsync(data, FivePlugins);
         AddBlock(vm, "Scene", "Block", "Gamma", "Alpha");
         var path = data.Combine("out", "results.json");
         vm.ExportCurrentResults(path);
@@ -360,7 +360,7 @@ public sealed class SceneAndDeckJobTests
         var root = json.RootElement;
         Assert.Equal(("current-results", 2), (root.GetProperty("Scope").GetString(), root.GetProperty("ProductCount").GetInt32()));
         Assert.Equal(["Alpha", "Gamma"], root.GetProperty("Products").EnumerateArray().Select(p => p.GetProperty("Name").GetString()));
-        Assert.Equal(P(vm, "Gamma").Installations.Single().FilePath,
+        Assert.Equal(Product(vm, "Gamma").Installations.Single().FilePath,
             root.GetProperty("Products")[1].GetProperty("installations")[0].GetProperty("FilePath").GetString());
     }
 
@@ -368,15 +368,15 @@ public sealed class SceneAndDeckJobTests
     public async Task Library_backup_restores_products_categories_scenes_and_decks_into_an_empty_library()
     {
         using var first = new TempDataFolder();
-        var vm = await OpenLibraryAsync(first, Five);
+        var vm = await OpenLibraryAsync(first, FivePlugins);
         vm.AddRootCategory("Fx");
-        vm.AddChildCategory(Cat(vm, "Fx"), "Reverb");
-        vm.AssignPluginToCategory(P(vm, "Big Reverb"), Cat(vm, "Fx / Reverb"));
+        vm.AddChildCategory(Category(vm, "Fx"), "Reverb");
+        vm.AssignPluginToCategory(Product(vm, "Big Reverb"), Category(vm, "Fx / Reverb"));
         var warm = Tag(vm, "warm", "Gamma");
         var block = AddBlock(vm, "Live", "Keys", "Alpha");
-        vm.AddCategoryRuleToSceneBlock(Cat(vm, "Fx"), block);
+        vm.AddCategoryRuleToSceneBlock(Category(vm, "Fx"), block);
         vm.AddTagRuleToSelectedSceneBlock(warm);
-        vm.ExcludeProductFromSelectedSceneBlock(P(vm, "Big Reverb"));
+        vm.ExcludeProductFromSelectedSceneBlock(Product(vm, "Big Reverb"));
         vm.SelectedSceneBlockMatchMode = SceneBlockMatchMode.Or;
         AddBlock(vm, "Live", "Pads", "Beta");
         vm.SelectedSceneNode = Node(vm, "Live");
@@ -404,7 +404,7 @@ public sealed class SceneAndDeckJobTests
     {
         using var first = new TempDataFolder();
         var vm = await OpenLibraryAsync(first, "Alpha.vst3", "Beta.clap");
-        vm.SelectedPlugin = P(vm, "Alpha");
+        vm.SelectedPlugin = Product(vm, "Alpha");
         (vm.PluginAlias, vm.PluginDescription) = ("backup alias", "backup description");
         vm.SaveSelectedPluginMetadataCommand.Execute(null);
         vm.AddRootCategory("Backup category");
@@ -414,7 +414,7 @@ public sealed class SceneAndDeckJobTests
 
         using var second = new TempDataFolder();
         var mine = await OpenLibraryAsync(second, "Alpha.vst3", "Gamma.lv2");
-        mine.SelectedPlugin = P(mine, "Alpha");
+        mine.SelectedPlugin = Product(mine, "Alpha");
         mine.PluginAlias = "my alias";
         mine.SaveSelectedPluginMetadataCommand.Execute(null);
         mine.AddRootCategory("My category");
@@ -423,7 +423,7 @@ public sealed class SceneAndDeckJobTests
         mine.ImportLibraryBackup(backup);
 
         Assert.Equal(["Alpha", "Beta", "Gamma"], mine.Plugins.Select(p => p.Name));
-        var alpha = P(mine, "Alpha");
+        var alpha = Product(mine, "Alpha");
         Assert.Equal(("my alias", "backup description", 2), (alpha.Alias, alpha.Description, alpha.Installations.Count));
         Assert.Equal(["Backup category", "My category"], mine.CategoryOptions.Select(c => c.Name));
         Assert.Equal(["Backup scene", "My scene"], mine.Scenes.Select(s => s.Name).Order());
@@ -442,13 +442,13 @@ public sealed class SceneAndDeckJobTests
         Assert.Equal(["Alpha"], vm.Plugins.Select(p => p.Name));
     }
 
-    // job 17: DAWproject
+    // DAWproject
 
     [Fact]
     public async Task DawProject_export_nests_plugin_tracks_in_folder_tracks_for_a_scene_and_a_deck()
     {
         using var data = new TempDataFolder();
-        var vm = await OpenLibraryAsync(data, Five);
+        var vm = await OpenLibraryAsync(data, FivePlugins);
         AddBlock(vm, "Live", "Keys", "Delta", "Alpha");
         AddBlock(vm, "Live", "Fx", "Big Reverb");
         vm.SelectedSceneNode = Node(vm, "Live");
@@ -466,17 +466,17 @@ public sealed class SceneAndDeckJobTests
         Assert.Equal(["Gig/Live/Fx/Big Reverb", "Gig/Live/Keys/Alpha", "Gig/Live/Keys/Delta"], TrackPaths(deckPath));
     }
 
-    // job 18: reports
+    // Reports
 
     [Fact]
     public async Task Markdown_and_PDF_reports_list_the_current_results()
     {
         using var data = new TempDataFolder();
-        var vm = await OpenLibraryAsync(data, Five);
+        var vm = await OpenLibraryAsync(data, FivePlugins);
         vm.AddRootCategory("Fx");
-        vm.AssignPluginToCategory(P(vm, "Alpha"), Cat(vm, "Fx"));
-        vm.AssignPluginToCategory(P(vm, "Big Reverb"), Cat(vm, "Fx"));
-        vm.SelectedCategory = Cat(vm, "Fx");
+        vm.AssignPluginToCategory(Product(vm, "Alpha"), Category(vm, "Fx"));
+        vm.AssignPluginToCategory(Product(vm, "Big Reverb"), Category(vm, "Fx"));
+        vm.SelectedCategory = Category(vm, "Fx");
         Assert.Equal(["Alpha", "Big Reverb"], Listed(vm));
 
         var markdownPath = data.Combine("report.md");
@@ -497,13 +497,13 @@ public sealed class SceneAndDeckJobTests
         Assert.DoesNotContain("Gamma", pdf);
     }
 
-    // job 19: reset
+    // Reset
 
     [Fact]
     public async Task Reset_database_empties_the_library_now_and_after_reopening()
     {
         using var data = new TempDataFolder();
-        var vm = await OpenLibraryAsync(data, Five);
+        var vm = await OpenLibraryAsync(data, FivePlugins);
         vm.AddRootCategory("Fx");
         Tag(vm, "warm", "Alpha");
         AddBlock(vm, "Scene", "Block", "Alpha");
